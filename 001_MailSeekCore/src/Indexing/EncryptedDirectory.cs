@@ -76,7 +76,7 @@ public sealed class EncryptedDirectory : BaseDirectory
         return new Input(inner, new Cipher(_key, nonce), name, context);
     }
 
-    public override Lock MakeLock(string name) => _inner.MakeLock(name);
+    public override Lucene.Net.Store.Lock MakeLock(string name) => _inner.MakeLock(name);
     public override void ClearLock(string name) => _inner.ClearLock(name);
     public override void SetLockFactory(LockFactory lockFactory) => _inner.SetLockFactory(lockFactory);
     public override LockFactory LockFactory => _inner.LockFactory;

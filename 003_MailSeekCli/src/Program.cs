@@ -1,0 +1,58 @@
+namespace MailSeek.Cli;
+
+/// <summary>
+/// <c>mseek &lt;command&gt; [args] [--name value | --flag]</c>: positional words go to the command,
+/// options into a dictionary; a bare flag has the value "".
+/// </summary>
+public static class Program
+{
+    public static int Main(string[] argv)
+    {
+        var (words, opts) = Parse(argv);
+        if (words.Count == 0) return Usage();
+        var rest = words.Skip(1).ToArray();
+        switch (words[0].ToLowerInvariant())
+        {
+            default:
+                return Usage();
+        }
+    }
+
+    /// <summary>Splits the command line into positional words and options. An option takes the
+    /// next word as its value unless that word is itself an option.</summary>
+    public static (List<string> Words, Dictionary<string, string> Options) Parse(IReadOnlyList<string> argv)
+    {
+        var words = new List<string>();
+        var opts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i < argv.Count; i++)
+        {
+            var arg = argv[i];
+            if (arg.Length > 2 && arg.StartsWith("--", StringComparison.Ordinal))
+            {
+                var hasValue = i + 1 < argv.Count && !argv[i + 1].StartsWith("--", StringComparison.Ordinal);
+                opts[arg[2..]] = hasValue ? argv[++i] : "";
+            }
+            else
+            {
+                words.Add(arg);
+            }
+        }
+        return (words, opts);
+    }
+
+    static int Usage()
+    {
+        Console.WriteLine("""
+            mseek - search index of your mail
+
+              mseek account ...                      mail accounts read over IMAP (mseek account for help)
+              mseek sync                             index every enabled store now
+              mseek mcp                              serve the index to AI assistants over stdin/stdout
+              mseek license ...                      trial and licence (mseek license help)
+              mseek props <file> [--count N]         dump message properties of an Outlook data file
+              mseek bench <file> [--count N]         time reading messages of an Outlook data file
+              mseek bodytest <file> [--count N] [--nid N]   show how message bodies are read
+            """);
+        return 1;
+    }
+}

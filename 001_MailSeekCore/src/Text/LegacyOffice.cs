@@ -126,7 +126,7 @@ public static class LegacyOffice
                     // ending the whole read.
                     continue;
                 }
-                sb.Append(CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetString(word, (int)offset, (int)chars));
+                sb.Append(EncodingSetup.Windows1252.GetString(word, (int)offset, (int)chars));
             }
             else
             {
@@ -431,7 +431,7 @@ public static class LegacyOffice
             }
             else if (type == RtTextBytesAtom)
             {
-                collect(CodePagesEncodingProvider.Instance.GetEncoding(1252)!.GetString(doc, (int)s, (int)(e - s)));
+                collect(EncodingSetup.Windows1252.GetString(doc, (int)s, (int)(e - s)));
             }
         });
     }

@@ -11,7 +11,7 @@ public sealed record CrawlResult(
     int Deleted,
     int Errors,
     TimeSpan Elapsed,
-    string? Error)
+    string? Error = null)
 {
     /// <summary>
     /// Outright failure reports no counts, so every tally is zero; Errors stays zero though the

@@ -92,7 +92,7 @@ public sealed class XstStoreCrawler
             if (Volatile.Read(ref ioFailure) || Volatile.Read(ref staleFailure)) return;
 
             var pressure = guard.Check();
-            if (pressure != MemoryPressure.Ok)
+            if (pressure != MemoryPressure.Normal)
             {
                 // drop heavy resources so they are rebuilt as needed
                 if (files.IsValueCreated)

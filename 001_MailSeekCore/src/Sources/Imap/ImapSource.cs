@@ -68,7 +68,7 @@ public sealed class ImapSource : IMailSource
     // connecting
     // ---------------------------------------------------------------------
 
-    private ImapClient Connect(CancellationToken ct)
+    internal ImapClient Connect(CancellationToken ct)
     {
         // Checked before the client is created, so a missing password never opens a socket.
         var password = _password(_account.Key)
@@ -614,7 +614,7 @@ public sealed class ImapSource : IMailSource
     {
         // Only flagging is done over IMAP; every other action is refused before any connection is
         // made.
-        if (action is not (MailAction.Flag or MailAction.Unflag))
+        if (action is not (MailAction.Flag or MailAction.ClearFlag))
             return Task.FromResult(ActionOutcome.Failed(
                 $"{MailActions.Title(action)} is not available for a mail account. Open the message and use your mail program, which can send from this account."));
         try
@@ -629,7 +629,7 @@ public sealed class ImapSource : IMailSource
                 bool flagged = false;
                 foreach (var s in folder.Fetch([uid], MessageSummaryItems.Flags, CancellationToken.None))
                     flagged = (s.Flags ?? MessageFlags.Flagged).HasFlag(MessageFlags.Flagged);
-                // Flag sets the flag when it is clear and clears it when it is set. Unflag always
+                // Flag sets the flag when it is clear and clears it when it is set. ClearFlag always
                 // aims for clear.
                 bool wantFlagged = action == MailAction.Flag ? !flagged : false;
                 // Nothing is sent when the flag is already in the wanted state.

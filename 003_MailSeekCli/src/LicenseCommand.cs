@@ -170,7 +170,7 @@ internal static class LicenseCommand
         return new LicenseManager(settings, new LicenseVerifier(LicensePolicy.PublicKey), new TrialStore(),
             LicensePolicy.BuildDate(typeof(LicenseCommand).Assembly),
             serverUrl: LicensePolicy.LicenseServerUrl(typeof(LicenseCommand).Assembly),
-            clientVersion: clientVersion);
+            appVersion: clientVersion);
     }
 
     static int Status(Dictionary<string, string> opts)

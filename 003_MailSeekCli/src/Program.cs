@@ -13,6 +13,7 @@ public static class Program
         var rest = words.Skip(1).ToArray();
         switch (words[0].ToLowerInvariant())
         {
+            case "license": return LicenseCommand.Run(rest, opts);
             default:
                 return Usage();
         }

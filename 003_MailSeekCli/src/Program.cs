@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace MailSeek.Cli;
 
 /// <summary>
@@ -14,6 +16,12 @@ public static class Program
         switch (words[0].ToLowerInvariant())
         {
             case "license": return LicenseCommand.Run(rest, opts);
+            // The diagnostic commands need their <file>; without it (or with an unreadable --nid)
+            // they fall to the usage.
+            case "props" when rest.Length > 0: return PropsCommand.Run(rest[0], Count(opts, 5));
+            case "bench" when rest.Length > 0: return BenchCommand.Run(rest[0], Count(opts, 200));
+            case "bodytest" when rest.Length > 0 && Nid(opts) is { } nid:
+                return BodyTestCommand.Run(rest[0], Count(opts, 5), nid);
             default:
                 return Usage();
         }
@@ -39,6 +47,19 @@ public static class Program
             }
         }
         return (words, opts);
+    }
+
+    static int Count(Dictionary<string, string> opts, int fallback)
+        => opts.TryGetValue("count", out var c) && int.TryParse(c, out var n) ? n : fallback;
+
+    /// <summary>--nid in decimal or in 0x hex, as the commands print nids; 0 (no nid) when it is not
+    /// given, null when it cannot be read.</summary>
+    static uint? Nid(Dictionary<string, string> opts)
+    {
+        if (!opts.TryGetValue("nid", out var s)) return 0;
+        var hex = s.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+        return uint.TryParse(hex ? s[2..] : s, hex ? NumberStyles.AllowHexSpecifier : NumberStyles.None,
+            CultureInfo.InvariantCulture, out var n) ? n : null;
     }
 
     static int Usage()

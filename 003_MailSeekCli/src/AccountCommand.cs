@@ -257,9 +257,6 @@ public static class AccountCommand
             // when --all is present.
             account.IncludeFolders = opts.ContainsKey("all") ? [] : SplitFolders(opts["set"]);
             settings.Save();
-            // The stored read position is dropped so the next sync reads the narrowed or widened
-            // folder set from the start.
-            new ImapSource(account, _ => password).ForgetState();
             Console.WriteLine(account.IncludeFolders.Count == 0
                 ? "Reading every folder of this account from now on."
                 : "Reading only: " + string.Join("; ", account.IncludeFolders));

@@ -1,3 +1,7 @@
+using MailSeek.Core.Indexing;
+using MailSeek.Core.Settings;
+using MailSeek.Core.Sync;
+
 namespace MailSeek.Cli;
 
 /// <summary>
@@ -13,6 +17,8 @@ public static class Program
         var rest = words.Skip(1).ToArray();
         switch (words[0].ToLowerInvariant())
         {
+            case "account": return AccountCommand.Run(rest, opts);
+            case "sync": return Sync();
             case "license": return LicenseCommand.Run(rest, opts);
             default:
                 return Usage();
@@ -39,6 +45,22 @@ public static class Program
             }
         }
         return (words, opts);
+    }
+
+    /// <summary>One pass over every enabled store, waited for. It is a sweep: a store crawled a
+    /// moment ago is still read again when it changed.</summary>
+    static int Sync()
+    {
+        var settings = AppSettings.Load();
+        using var index = new SearchIndex(settings.EffectiveIndexPath, settings.EncryptIndex);
+        using var coordinator = new IndexCoordinator(index, settings, SyncState.Load());
+        IndexCoordinator.RescanCooldown = TimeSpan.Zero;
+        IndexCoordinator.OpenFileRescanInterval = TimeSpan.Zero;
+        coordinator.SyncAsync(force: false, CancellationToken.None).GetAwaiter().GetResult();
+        foreach (var store in coordinator.Stores)
+            Console.WriteLine($"{store.DisplayName}: {store.State}, {store.DocCount:N0} messages"
+                + (string.IsNullOrEmpty(store.Detail) ? "" : " - " + store.Detail));
+        return 0;
     }
 
     static int Usage()

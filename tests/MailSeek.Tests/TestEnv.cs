@@ -25,6 +25,11 @@ public static class TestEnv
         return dir;
     }
 
+    /// <summary>The program as its own build left it: the copy beside the tests lacks what the
+    /// web stand-ins referenced here take from their shared framework.</summary>
+    static readonly string MseekDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
+        "003_MailSeekCli", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "mseek.dll"));
+
     /// <summary>Runs <c>mseek</c> with HOME at <paramref name="home"/>; returns its exit code and output.</summary>
     public static (int Code, string Out, string Err) Mseek(string home, string? stdin, params string[] args)
     {
@@ -35,7 +40,7 @@ public static class TestEnv
             RedirectStandardError = true,
             UseShellExecute = false,
         };
-        psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "mseek.dll"));
+        psi.ArgumentList.Add(MseekDll);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["HOME"] = home;
         psi.Environment.Remove("XDG_DATA_HOME");

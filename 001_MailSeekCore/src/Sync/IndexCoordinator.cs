@@ -142,11 +142,11 @@ public sealed class IndexCoordinator : IDisposable
                 st.FileLength = exists ? source.Length : 0;
                 // A store that is being crawled keeps its state; the crawl itself sets the outcome
                 // when it ends.
-                if (st.State == StoreState_.Indexing) continue;
-                if (!st.Enabled) st.State = StoreState_.Disabled;
-                else if (!exists) st.State = StoreState_.Missing;
-                else if (st.State is StoreState_.Unknown or StoreState_.Missing or StoreState_.Disabled)
-                    st.State = info?.LastCrawlCompleted == true ? StoreState_.UpToDate : StoreState_.Waiting;
+                if (st.State == StoreState.Indexing) continue;
+                if (!st.Enabled) st.State = StoreState.Disabled;
+                else if (!exists) st.State = StoreState.Missing;
+                else if (st.State is StoreState.Unknown or StoreState.Missing or StoreState.Disabled)
+                    st.State = info?.LastCrawlCompleted == true ? StoreState.UpToDate : StoreState.Waiting;
             }
             // Stores that have disappeared from settings and discovery are dropped from the list.
             foreach (var key in _stores.Keys.Where(k => !keep.Contains(k)).ToList())
@@ -422,7 +422,7 @@ public sealed class IndexCoordinator : IDisposable
             lock (_gate) _sources.TryGetValue(st.Key, out source);
             if (source is null || !source.Exists)
             {
-                Update(st, s => s.State = StoreState_.Missing);
+                Update(st, s => s.State = StoreState.Missing);
                 continue;
             }
 
@@ -439,7 +439,7 @@ public sealed class IndexCoordinator : IDisposable
             {
                 Update(st, s =>
                 {
-                    s.State = StoreState_.UpToDate;
+                    s.State = StoreState.UpToDate;
                     s.LastCrawl = info.LastCrawlUtc;
                 });
                 continue;
@@ -451,7 +451,7 @@ public sealed class IndexCoordinator : IDisposable
             {
                 Update(st, s =>
                 {
-                    s.State = StoreState_.Waiting;
+                    s.State = StoreState.Waiting;
                     s.LastCrawl = info.LastCrawlUtc;
                     s.Detail = "Outlook was writing the file; trying again later";
                 });
@@ -461,7 +461,7 @@ public sealed class IndexCoordinator : IDisposable
             var access = source.Probe();
             if (!access.Readable)
             {
-                Update(st, s => { s.State = StoreState_.Locked; s.Detail = access.Reason ?? ""; });
+                Update(st, s => { s.State = StoreState.Locked; s.Detail = access.Reason ?? ""; });
                 continue;
             }
 
@@ -477,7 +477,7 @@ public sealed class IndexCoordinator : IDisposable
             {
                 Update(st, s =>
                 {
-                    s.State = StoreState_.UpToDate;
+                    s.State = StoreState.UpToDate;
                     s.LastCrawl = info.LastCrawlUtc;
                 });
                 continue;
@@ -486,7 +486,7 @@ public sealed class IndexCoordinator : IDisposable
             IsBusy = true;
             Update(st, s =>
             {
-                s.State = StoreState_.Indexing;
+                s.State = StoreState.Indexing;
                 s.Scanned = 0; s.Indexed = 0; s.Total = 0; s.Detail = "";
             });
 
@@ -548,11 +548,11 @@ public sealed class IndexCoordinator : IDisposable
             {
                 s.LastCrawl = info.LastCrawlUtc;
                 s.DocCount = docCount;
-                if (result.Completed) { s.State = StoreState_.UpToDate; s.Detail = ""; }
-                else if (staleRead) { s.State = StoreState_.Waiting; s.Detail = result.Error; }
-                else if (result.Error is not null && result.Error.Contains("locked", StringComparison.OrdinalIgnoreCase)) { s.State = StoreState_.Locked; s.Detail = result.Error; }
-                else if (result.Error is not null) { s.State = StoreState_.Error; s.Detail = result.Error; }
-                else { s.State = StoreState_.Waiting; s.Detail = "Interrupted"; }
+                if (result.Completed) { s.State = StoreState.UpToDate; s.Detail = ""; }
+                else if (staleRead) { s.State = StoreState.Waiting; s.Detail = result.Error; }
+                else if (result.Error is not null && result.Error.Contains("locked", StringComparison.OrdinalIgnoreCase)) { s.State = StoreState.Locked; s.Detail = result.Error; }
+                else if (result.Error is not null) { s.State = StoreState.Error; s.Detail = result.Error; }
+                else { s.State = StoreState.Waiting; s.Detail = "Interrupted"; }
             });
         }
 
@@ -592,7 +592,7 @@ public sealed class IndexCoordinator : IDisposable
             _state.Reset();
             // Every store is shown as waiting or disabled straight away, before the new crawl gets
             // to it.
-            lock (_gate) foreach (var s in _stores.Values) { s.DocCount = 0; s.State = s.Enabled ? StoreState_.Waiting : StoreState_.Disabled; s.LastCrawl = null; }
+            lock (_gate) foreach (var s in _stores.Values) { s.DocCount = 0; s.State = s.Enabled ? StoreState.Waiting : StoreState.Disabled; s.LastCrawl = null; }
             Changed?.Invoke();
         }
         finally { _crawlGate.Release(); }

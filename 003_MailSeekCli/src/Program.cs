@@ -1,4 +1,6 @@
 using System.Globalization;
+using MailSeek.Core.Api;
+using MailSeek.Core.Diagnostics;
 using MailSeek.Core.Indexing;
 using MailSeek.Core.Settings;
 using MailSeek.Core.Sync;
@@ -20,6 +22,7 @@ public static class Program
         {
             case "account": return AccountCommand.Run(rest, opts);
             case "sync": return Sync();
+            case "mcp": return Mcp();
             case "license": return LicenseCommand.Run(rest, opts);
             // The diagnostic commands need their <file>; without it (or with an unreadable --nid)
             // they fall to the usage.
@@ -80,6 +83,17 @@ public static class Program
         foreach (var store in coordinator.Stores)
             Console.WriteLine($"{store.DisplayName}: {store.State}, {store.DocCount:N0} messages"
                 + (string.IsNullOrEmpty(store.Detail) ? "" : " - " + store.Detail));
+        return 0;
+    }
+
+    /// <summary>The MCP server on stdin and stdout, until the client closes stdin. Nothing but the
+    /// protocol goes to stdout: what the server has to say goes to the log file.</summary>
+    static int Mcp()
+    {
+        var settings = AppSettings.Load();
+        using var index = new SearchIndex(settings.EffectiveIndexPath, settings.EncryptIndex);
+        using var coordinator = new IndexCoordinator(index, settings, SyncState.Load());
+        new McpServer(new MailService(index, coordinator), Console.In, Console.Out, Log.Info).RunAsync().GetAwaiter().GetResult();
         return 0;
     }
 

@@ -453,7 +453,14 @@ public static class SearchQueryBuilder
         // Colons are escaped so leftover "word:" text is not read as a field.
         var q = free.Replace(":", "\\:");
         q = AutoPrefixLastWord(q);
-        try { return parser.Parse(q); }
+        try
+        {
+            var parsed = parser.Parse(q);
+            // Exclusions alone match nothing in Lucene, so "-term" is taken from everything instead.
+            if (parsed is BooleanQuery only && only.Clauses.All(c => c.Occur == Occur.MUST_NOT))
+                only.Add(new MatchAllDocsQuery(), Occur.MUST);
+            return parsed;
+        }
         catch (ParseException)
         {
             // Odd punctuation - fall back to a fully escaped version rather than erroring.

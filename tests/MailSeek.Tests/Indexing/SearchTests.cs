@@ -112,6 +112,7 @@ public class SearchTests(CrawledIndex crawled) : IClassFixture<CrawledIndex>
     [InlineData("date:2024-03", "Re: Budget meeting|Budget meeting")]
     [InlineData("after:2024-02-01 before:2024-03-05", "Budget meeting|Minutes of the board")]
     [InlineData("budget -numbers", "Budget meeting|Minutes of the board")]
+    [InlineData("from:anna -kickoff", "Budget meeting")]
     [InlineData("beach OR receipts", "Travel receipts|Holiday plans")]
     public void QueriesFindTheirMessages(string query, string expected)
         => Assert.Equal(expected.Split('|', StringSplitOptions.RemoveEmptyEntries), Subjects(query));

@@ -40,8 +40,6 @@ public sealed class SearchIndex : IDisposable
         _searchers = new SearcherManager(_writer, true, null);
     }
 
-    public bool IsEncrypted => _directory is EncryptedDirectory;
-
     /// <summary>Ticks of the instant in UTC; an unspecified kind counts as local time, and no date
     /// is 0.</summary>
     public static long ToUtcTicks(DateTime? value) => value is { } v ? v.ToUniversalTime().Ticks : 0;

@@ -53,17 +53,13 @@ public class MailFolderCrawlTests
         var folder = MailFolder.Create();
         var path = TestEnv.TempDir("index");
         using (var index = new SearchIndex(path, encrypt: true))
-        {
             MailFolder.Crawl(folder, index);
-            Assert.True(index.IsEncrypted);
-        }
         Assert.True(File.Exists(Path.Combine(path, EncryptedDirectory.Marker)));
         foreach (var file in Directory.GetFiles(path))
             Assert.DoesNotContain("lighthouse", System.Text.Encoding.Latin1.GetString(File.ReadAllBytes(file)));
 
         // Opened without asking for encryption, the marker still says how to read it.
         using var again = new SearchIndex(path);
-        Assert.True(again.IsEncrypted);
         Assert.Equal(2, again.Search(new SearchRequest { Query = "lighthouse" }).Hits.Count);
     }
 

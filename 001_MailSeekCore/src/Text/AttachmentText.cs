@@ -15,11 +15,6 @@ namespace MailSeek.Core.Text;
 /// </summary>
 public static class AttachmentText
 {
-    static AttachmentText()
-    {
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-    }
-
     /// <summary>
     /// A Word HYPERLINK field instruction; group <c>u</c> is the address. A local link
     /// (<c>HYPERLINK \l "bookmark"</c>) has no address and does not match.
@@ -96,14 +91,7 @@ public static class AttachmentText
     /// characters are a binary file, whatever its name says.</summary>
     private static string PlainText(byte[] data)
     {
-        string text;
-        if (HtmlToText.BomEncoding(data) is { } bom)
-            text = bom.GetString(data, bom.Preamble.Length, data.Length - bom.Preamble.Length);
-        else
-        {
-            try { text = new UTF8Encoding(false, true).GetString(data); }
-            catch (DecoderFallbackException) { text = Encoding.GetEncoding(1252).GetString(data); }
-        }
+        var text = HtmlToText.DecodeUnlabelled(data);
         int control = text.Count(c => char.IsControl(c) && c is not ('\t' or '\r' or '\n' or '\f'));
         return control > text.Length / 100 ? "" : TextUtil.NormalizeWhitespace(text);
     }

@@ -180,13 +180,18 @@ public static class HtmlToText
     public static string Decode(byte[] bytes, Encoding? encoding)
     {
         if (bytes.Length == 0) return "";
+        if (BomEncoding(bytes) is null && (DeclaredCharset(bytes) ?? encoding) is { } given) return given.GetString(bytes);
+        return DecodeUnlabelled(bytes);
+    }
+
+    /// <summary>Text whose encoding nothing states: a byte order mark wins, then UTF-8 when the
+    /// bytes are valid UTF-8, else windows-1252.</summary>
+    internal static string DecodeUnlabelled(byte[] bytes)
+    {
         if (BomEncoding(bytes) is { } bom)
             return bom.GetString(bytes, bom.Preamble.Length, bytes.Length - bom.Preamble.Length);
-        var declared = DeclaredCharset(bytes);
-        if (declared is not null) return declared.GetString(bytes);
-        if (encoding is not null) return encoding.GetString(bytes);
         try { return Strict.GetString(bytes); }
-        catch (DecoderFallbackException) { return Encoding.GetEncoding(1252).GetString(bytes); }
+        catch (DecoderFallbackException) { return EncodingSetup.Windows1252.GetString(bytes); }
     }
 
     private static readonly Encoding Strict = new UTF8Encoding(false, throwOnInvalidBytes: true);
@@ -210,7 +215,7 @@ public static class HtmlToText
         catch (ArgumentException) { return null; }
     }
 
-    internal static Encoding? BomEncoding(byte[] b)
+    private static Encoding? BomEncoding(byte[] b)
     {
         if (b.Length >= 3 && b[0] == 0xEF && b[1] == 0xBB && b[2] == 0xBF) return Encoding.UTF8;
         if (b.Length >= 2 && b[0] == 0xFF && b[1] == 0xFE) return Encoding.Unicode;

@@ -229,13 +229,17 @@ public sealed class SearchIndex : IDisposable
                 foreach (var sd in top.ScoreDocs.Skip(fetched))
                 {
                     var doc = searcher.Doc(sd.Doc);
-                    if (request.HideDuplicates && firstOfCopy.TryGetValue(CopyKey(doc), out var first))
+                    if (request.HideDuplicates)
                     {
-                        copies[first]++;
-                        collapsed++;
-                        continue;
+                        var key = CopyKey(doc);
+                        if (firstOfCopy.TryGetValue(key, out var first))
+                        {
+                            copies[first]++;
+                            collapsed++;
+                            continue;
+                        }
+                        firstOfCopy[key] = hits.Count;
                     }
-                    if (request.HideDuplicates) firstOfCopy[CopyKey(doc)] = hits.Count;
                     hits.Add((sd, doc));
                     copies.Add(0);
                 }

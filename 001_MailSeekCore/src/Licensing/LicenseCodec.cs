@@ -1,3 +1,4 @@
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -75,10 +76,8 @@ public static class LicenseCodec
         return buffer.ToArray();
     }
 
-    internal static string Join(byte[] payload, byte[] signature) => ToBase64Url(payload) + "." + ToBase64Url(signature);
-
-    static string ToBase64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string Join(byte[] payload, byte[] signature) =>
+        Base64Url.EncodeToString(payload) + "." + Base64Url.EncodeToString(signature);
 
     static byte[]? FromBase64Url(string text)
     {

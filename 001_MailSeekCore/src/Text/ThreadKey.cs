@@ -45,7 +45,7 @@ public static class ThreadKey
         s = string.Join(' ', s.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)).ToLower(CultureInfo.InvariantCulture);
         if (s.Length == 0) return "";
         if (s.Length > 200) s = s[..200];
-        return System.Convert.ToBase64String(Encoding.UTF8.GetBytes(s)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        return System.Buffers.Text.Base64Url.EncodeToString(Encoding.UTF8.GetBytes(s));
     }
 
     /// <summary>The bytes of a hex string (as property accessors hand binary values); null when

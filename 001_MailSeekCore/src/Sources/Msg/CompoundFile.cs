@@ -38,18 +38,18 @@ public sealed class CompoundFile
     public IEnumerable<Entry> Children(Entry entry)
     {
         if (entry.Storage is not { } storage) yield break;
-        foreach (var info in storage.EnumerateEntries())
-            yield return info.Type == EntryType.Storage
-                ? new Entry(info.Name, storage.OpenStorage(info.Name))
-                : new Entry(info.Name, null);
+        foreach (var info in storage.EnumerateEntries()) yield return EntryFor(storage, info);
     }
 
     /// <summary>The entry called <paramref name="name"/> directly inside <paramref name="entry"/>, or null.</summary>
     public Entry? Find(Entry entry, string name)
     {
         if (entry.Storage is not { } storage || !storage.TryGetEntryInfo(name, out var info)) return null;
-        return info.Type == EntryType.Storage ? new Entry(info.Name, storage.OpenStorage(info.Name)) : new Entry(info.Name, null);
+        return EntryFor(storage, info);
     }
+
+    private static Entry EntryFor(Storage parent, EntryInfo info)
+        => new(info.Name, info.Type == EntryType.Storage ? parent.OpenStorage(info.Name) : null);
 
     /// <summary>The bytes of the stream called <paramref name="name"/> inside <paramref name="entry"/>;
     /// null when there is no such stream (or the name is a storage).</summary>

@@ -89,7 +89,7 @@ public sealed class AppSettings
 public sealed class StoreSetting
 {
     public string Path { get; set; } = "";
-    /// <summary>One of <c>SourceKinds</c>; empty means judged from the path.</summary>
+    /// <summary>One of <c>SourceKinds</c>; empty counts as an Outlook data file.</summary>
     public string Kind { get; set; } = "";
     public bool Enabled { get; set; } = true;
     /// <summary>Added by the user rather than found by discovery.</summary>

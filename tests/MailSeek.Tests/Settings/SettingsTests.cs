@@ -1,6 +1,7 @@
 using MailSeek.Core.Api;
 using MailSeek.Core.Diagnostics;
 using MailSeek.Core.Settings;
+using MailSeek.Core.Stores;
 using MailSeek.Core.Text;
 
 namespace MailSeek.Tests.Settings;
@@ -85,6 +86,15 @@ public class SettingsTests
             Assert.Equal(3, profile.Threads);
             Assert.Equal(1024, profile.BlockCacheMB);
         }
+    }
+
+    [Fact]
+    public void TheCrawlsMemoryGuardSeesTheRealFreeMemory()
+    {
+        // No machine that runs this is down to its last byte: a one-byte floor is never pressed.
+        var guard = new MemoryGuard(1);
+        Assert.Equal(MemoryPressure.Normal, guard.Check());
+        Assert.Equal(MemoryPressure.Normal, guard.Check());
     }
 
     [Theory]

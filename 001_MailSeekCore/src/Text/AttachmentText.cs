@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml;
+using MailSeek.Core.Sources;
 using MailSeek.Core.Sources.Msg;
 using MimeKit;
 
@@ -112,26 +113,15 @@ public static class AttachmentText
         AppendLine(sb, m.From.ToString());
         AppendLine(sb, m.To.ToString());
         AppendLine(sb, m.Cc.ToString());
-        var body = m.TextBody;
-        if (string.IsNullOrWhiteSpace(body) && !string.IsNullOrEmpty(m.HtmlBody)) body = HtmlToText.Convert(m.HtmlBody);
-        AppendLine(sb, TextUtil.NormalizeWhitespace(body));
+        AppendLine(sb, TextUtil.NormalizeWhitespace(MimeDocumentMapper.PreviewBody(m)));
         foreach (var part in m.Attachments)
         {
             if (sb.Length >= maxChars) break;
             using var content = new MemoryStream();
-            string name;
-            if (part is MimePart mp && mp.Content is not null)
-            {
-                name = mp.FileName ?? mp.ContentType?.Name ?? "";
-                mp.Content.DecodeTo(content);
-            }
-            else if (part is MessagePart { Message: { } inner })
-            {
-                name = "message.eml";
-                inner.WriteTo(content);
-            }
+            if (part is MimePart { Content: { } mime }) mime.DecodeTo(content);
+            else if (part is MessagePart { Message: { } inner }) inner.WriteTo(content);
             else continue;
-            AppendNested(sb, name, content.ToArray(), maxChars, depth);
+            AppendNested(sb, MimeDocumentMapper.NameOf(part), content.ToArray(), maxChars, depth);
         }
         return sb.ToString().Trim();
     }

@@ -62,7 +62,7 @@ public static class RtfToText
         void Flush()
         {
             if (bytes.Count == 0) return;
-            sb.Append((codePage ?? Encoding.GetEncoding(1252)).GetString(bytes.ToArray()));
+            sb.Append((codePage ?? EncodingSetup.Windows1252).GetString(bytes.ToArray()));
             bytes.Clear();
         }
 

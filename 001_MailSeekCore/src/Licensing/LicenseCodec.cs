@@ -81,9 +81,7 @@ public static class LicenseCodec
 
     static byte[]? FromBase64Url(string text)
     {
-        var s = text.Replace('-', '+').Replace('_', '/');
-        s += new string('=', (4 - s.Length % 4) % 4);
-        try { return Convert.FromBase64String(s); }
+        try { return Base64Url.DecodeFromChars(text); }
         catch (FormatException) { return null; }
     }
 }

@@ -161,7 +161,7 @@ internal static class LicenseCommand
 
     // --- customer commands ---
 
-    static LicenseManager Manager(AppSettings settings, Dictionary<string, string> opts)
+    internal static LicenseManager Manager(AppSettings settings, Dictionary<string, string> opts)
     {
         // --server points a manager at a different licence server for this invocation.
         if (opts.TryGetValue("server", out var url)) settings.LicenseServerUrl = url;

@@ -22,7 +22,7 @@ public static class Program
         {
             case "account": return AccountCommand.Run(rest, opts);
             case "sync": return Sync();
-            case "mcp": return Mcp();
+            case "mcp": return Mcp(opts);
             case "license": return LicenseCommand.Run(rest, opts);
             // The diagnostic commands need their <file>; without it (or with an unreadable --nid)
             // they fall to the usage.
@@ -87,10 +87,17 @@ public static class Program
     }
 
     /// <summary>The MCP server on stdin and stdout, until the client closes stdin. Nothing but the
-    /// protocol goes to stdout: what the server has to say goes to the log file.</summary>
-    static int Mcp()
+    /// protocol goes to stdout: what the server has to say goes to the log file. It serves only
+    /// while the trial or a licence allows searching; else it says why on stderr and exits 3.</summary>
+    static int Mcp(Dictionary<string, string> opts)
     {
         var settings = AppSettings.Load();
+        var status = LicenseCommand.Manager(settings, opts).Status;
+        if (!status.CanSearch)
+        {
+            Console.Error.WriteLine($"{status.State}: {status.Summary}");
+            return 3;
+        }
         using var index = new SearchIndex(settings.EffectiveIndexPath, settings.EncryptIndex);
         using var coordinator = new IndexCoordinator(index, settings, SyncState.Load());
         new McpServer(new MailService(index, coordinator), Console.In, Console.Out, Log.Info).RunAsync().GetAwaiter().GetResult();

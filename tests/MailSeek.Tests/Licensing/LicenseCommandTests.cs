@@ -47,6 +47,20 @@ public class LicenseCommandTests
     }
 
     [Fact]
+    public void McpServesNothingOnceTheTrialHasEnded()
+    {
+        var home = TestEnv.NewHome();
+        var data = Path.Combine(home, ".local", "share");
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, ".mailseek-trial"), "123 bad");
+
+        var mcp = TestEnv.Mseek(home, """{"jsonrpc":"2.0","id":1,"method":"tools/list"}""" + "\n", "mcp");
+        Assert.Equal(3, mcp.Code);
+        Assert.Equal("", mcp.Out);
+        Assert.Contains("TrialExpired", mcp.Err);
+    }
+
+    [Fact]
     public void KeygenWritesAKeyOnceAndIssueSignsWithIt()
     {
         var home = TestEnv.NewHome();

@@ -132,24 +132,28 @@ public static class DateParsing
         Match rel = Relative.Match(text);
         if (rel.Success)
         {
-            // This can throw OverflowException on a very long digit string, because the regex does
-            // not bound the count.
-            int n = int.Parse(rel.Groups[1].Value, CultureInfo.InvariantCulture);
+            // The regex does not bound the count, so one too large for an int, or for a date,
+            // is no date.
+            if (!int.TryParse(rel.Groups[1].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int n)) return false;
             string unit = rel.Groups[2].Value;
             // Every relative window runs through the end of today; only hours start from the exact
             // "now" rather than midnight.
             end = today.AddDays(1);
             // The unit is picked by its first letter, so "mo", "month" and "m" all mean months;
             // "3m" on 31 May starts on 28 Feb, since AddMonths clamps the day.
-            start = unit[0] switch
+            try
             {
-                'd' => today.AddDays(-n),
-                'w' => today.AddDays(-7 * n),
-                'm' => today.AddMonths(-n),
-                'y' => today.AddYears(-n),
-                'h' => now.AddHours(-n),
-                _ => today.AddDays(-n),
-            };
+                start = unit[0] switch
+                {
+                    'd' => today.AddDays(-n),
+                    'w' => today.AddDays(-7.0 * n),
+                    'm' => today.AddMonths(-n),
+                    'y' => today.AddYears(-n),
+                    'h' => now.AddHours(-n),
+                    _ => today.AddDays(-n),
+                };
+            }
+            catch (ArgumentOutOfRangeException) { return false; }
             return true;
         }
 

@@ -107,6 +107,8 @@ public class SearchTests(CrawledIndex crawled) : IClassFixture<CrawledIndex>
     [InlineData("is:received lighthouse", "Minutes of the board|Project kickoff")]
     [InlineData("date:2024-03", "Re: Budget meeting|Budget meeting")]
     [InlineData("after:2024-02-01 before:2024-03-05", "Budget meeting|Minutes of the board")]
+    // A count of days too large for a date is no date, so the word stays as text to match.
+    [InlineData("after:9999999d", "")]
     [InlineData("budget -numbers", "Budget meeting|Minutes of the board")]
     [InlineData("from:anna -kickoff", "Budget meeting")]
     [InlineData("beach OR receipts", "Travel receipts|Holiday plans")]

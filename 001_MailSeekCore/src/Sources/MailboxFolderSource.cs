@@ -263,6 +263,20 @@ public sealed class MailboxFolderSource : IMailSource
     }
 
     /// <summary>
+    /// <see cref="NidOf"/> for a message read in this crawl, moved on to the next free key while
+    /// another message holds that one: 32-bit keys collide now and then in a large folder, and two
+    /// messages under one key would be one document.
+    /// </summary>
+    private static uint ClaimNid(Dictionary<uint, string> owners, string relativePath, string? messageKey = null)
+    {
+        var nid = NidOf(relativePath, messageKey);
+        var owner = relativePath + "\n" + messageKey;
+        while (owners.TryGetValue(nid, out var held) && held != owner) nid = nid == uint.MaxValue ? 1 : nid + 1;
+        owners[nid] = owner;
+        return nid;
+    }
+
+    /// <summary>
     /// What the state file remembers about one file, so a message can be located again later for
     /// the preview and the open, neither of which supplies the path. Offsets are not kept; a
     /// linear <c>From </c> scan of the file puts the message back.
@@ -342,6 +356,8 @@ public sealed class MailboxFolderSource : IMailSource
         var priorCache = LoadCache();
         var cache = new ScanCache();
         var seenNids = new HashSet<uint>();
+        // Who holds each Nid in this crawl: a file taken whole from the cache, or one message.
+        var owners = new Dictionary<uint, string>();
         int scanned = 0, indexedNew = 0, errors = 0;
         int total = files.Count;
 
@@ -364,27 +380,29 @@ public sealed class MailboxFolderSource : IMailSource
                 };
 
                 // The fast path is taken only when the file looks the same on disk and every Nid
-                // it produced last time is still in the index at this file's write time. Any
-                // missing or stale Nid sends the whole file back through ReadFile.
+                // it produced last time is still in the index at this file's write time, and no
+                // message read before it in this crawl holds one of them. Any missing, stale or taken
+                // Nid sends the whole file back through ReadFile.
                 if (!options.ReindexAll && priorCache.Files.TryGetValue(file.RelativePath, out var prior)
                     && prior.WriteTimeTicks == record.WriteTimeTicks
                     && prior.Length == record.Length
                     && prior.Mbox == record.Mbox
                     && prior.Msg == record.Msg
-                    && prior.Nids.All(n => state.ByNid.TryGetValue(n, out var s) && s.Version == record.WriteTimeTicks))
+                    && prior.Nids.All(n => state.ByNid.TryGetValue(n, out var s) && s.Version == record.WriteTimeTicks)
+                    && !prior.Nids.Any(owners.ContainsKey))
                 {
                     // Unchanged since the last run and every message in it is already indexed at
                     // this version — nothing to open, nothing to re-index. This is the common case on
                     // every crawl after the first.
                     record.Nids = prior.Nids;
-                    foreach (var n in prior.Nids) seenNids.Add(n);
+                    foreach (var n in prior.Nids) { seenNids.Add(n); owners[n] = file.RelativePath; }
                     scanned += prior.Nids.Count;
                 }
                 else
                 {
                     try
                     {
-                        foreach (var doc in ReadFile(file, record.WriteTimeTicks, options.Attachments, name))
+                        foreach (var doc in ReadFile(file, record.WriteTimeTicks, options.Attachments, name, owners))
                         {
                             ct.ThrowIfCancellationRequested();
                             scanned++;
@@ -479,14 +497,15 @@ public sealed class MailboxFolderSource : IMailSource
     /// MimeKit's parser, which copes with the From_ lines, ">From " quoting and non-ASCII octets
     /// that hand-splitting the file would get wrong; an eml or a msg is one message.
     /// </summary>
-    private IEnumerable<MailDocument> ReadFile(MailFile file, long version, AttachmentIndexOptions attachments, string storeName)
+    private IEnumerable<MailDocument> ReadFile(MailFile file, long version, AttachmentIndexOptions attachments, string storeName,
+        Dictionary<uint, string> owners)
     {
         var folder = FolderPathOf(file.RelativePath, file.IsMbox);
 
         if (file.IsMsg)
         {
             var o = MsgFile.Parse(file.Info.FullName);
-            yield return MapMsg(o, NidOf(file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
+            yield return MapMsg(o, ClaimNid(owners, file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
                 file.Info.LastWriteTime);
             yield break;
         }
@@ -497,7 +516,7 @@ public sealed class MailboxFolderSource : IMailSource
             using (var fs = new FileStream(file.Info.FullName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 msg = MimeMessage.Load(fs);
             // An eml is one message, so it is keyed by its path alone.
-            yield return Map(msg, NidOf(file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
+            yield return Map(msg, ClaimNid(owners, file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
                 file.Info.LastWriteTime);
             yield break;
         }
@@ -528,7 +547,7 @@ public sealed class MailboxFolderSource : IMailSource
             var key = !string.IsNullOrEmpty(msg.MessageId) ? msg.MessageId : "#" + ordinal;
             // Size is the span of bytes the parser consumed for this message, clamped at zero so a
             // position that did not advance never yields a negative size.
-            yield return Map(msg, NidOf(file.RelativePath, key), version, Math.Max(0, parser.Position - offset), folder, storeName, attachments, file.Info.LastWriteTime);
+            yield return Map(msg, ClaimNid(owners, file.RelativePath, key), version, Math.Max(0, parser.Position - offset), folder, storeName, attachments, file.Info.LastWriteTime);
             ordinal++;
         }
     }

@@ -31,6 +31,25 @@ public class MailFolderCrawlTests
     }
 
     [Fact]
+    public void MessagesWhoseKeysCollideAreBothIndexedAndPreviewed()
+    {
+        TestEnv.NewHome();
+        var folder = TestEnv.TempDir("mail");
+        // These two names hash to the same 32-bit key.
+        Assert.Equal(MailboxFolderSource.NidOf("m763399.eml"), MailboxFolderSource.NidOf("m1109514.eml"));
+        File.WriteAllText(Path.Combine(folder, "m763399.eml"), MailFolder.Eml("Alpha note", "zeppelin alpha", id: "a@x"));
+        File.WriteAllText(Path.Combine(folder, "m1109514.eml"), MailFolder.Eml("Beta note", "zeppelin beta", id: "b@x"));
+        using var index = new SearchIndex(TestEnv.TempDir("index"));
+        var source = new MailboxFolderSource(folder);
+
+        MailFolder.Crawl(folder, index);
+        var second = MailFolder.Crawl(folder, index);
+        Assert.Equal((0, 0), (second.Indexed, second.Deleted));
+        var hits = index.Search(new SearchRequest { Query = "zeppelin" }).Hits;
+        Assert.Equal(["zeppelin alpha", "zeppelin beta"], hits.Select(h => source.TryPreview(h)!.Body.Trim()).Order());
+    }
+
+    [Fact]
     public void AttachmentTextIsSearchableOnlyWhenItsIndexingIsOn()
     {
         TestEnv.NewHome();

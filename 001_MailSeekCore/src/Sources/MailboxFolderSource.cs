@@ -359,6 +359,7 @@ public sealed class MailboxFolderSource : IMailSource
         // Who holds each Nid in this crawl: a file taken whole from the cache, or one message.
         var owners = new Dictionary<uint, string>();
         int scanned = 0, indexedNew = 0, errors = 0;
+        bool ioFailure = false;
         int total = files.Count;
 
         if (progress is not null)
@@ -426,9 +427,10 @@ public sealed class MailboxFolderSource : IMailSource
                     catch (Exception ex)
                     {
                         // One unreadable file must never kill a crawl that has already indexed
-                        // many others.
+                        // many others; a read error leaves the pass incomplete, though.
                         errors++;
                         Log.Warn($"[{name}] {file.RelativePath}: {ex.Message}");
+                        if (ex is IOException) ioFailure = true;
                     }
                 }
 
@@ -440,7 +442,7 @@ public sealed class MailboxFolderSource : IMailSource
                     progress.Report(new CrawlProgress(name, "Indexing", total, scanned, indexedNew, 0, errors,
                         FolderPathOf(file.RelativePath, file.IsMbox)));
             }
-            completed = true;
+            completed = !ioFailure;
         }
         catch (OperationCanceledException)
         {
@@ -453,8 +455,8 @@ public sealed class MailboxFolderSource : IMailSource
         }
 
         int deleted = 0;
-        // Deletions and the cache save happen only after a full pass. A cancelled crawl has not
-        // seen every Nid, and deleting the unseen ones would drop messages that are still on disk.
+        // Deletions and the cache save happen only after a full pass. A cancelled crawl, or one
+        // that could not read a file, has not seen every Nid, and deleting the unseen ones would drop messages that are still on disk.
         if (completed)
         {
             if (progress is not null)
@@ -529,10 +531,11 @@ public sealed class MailboxFolderSource : IMailSource
             var offset = parser.Position;
             MimeMessage msg;
             try { msg = parser.ParseMessage(); }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not IOException)
             {
                 // A corrupt message is skipped, not fatal — the parser resynchronises on the next
-                // From_ line — but it is logged so it does not go missing without trace.
+                // From_ line — but it is logged so it does not go missing without trace. A read
+                // error is no corrupt message, and ends the file's read.
                 Log.Debug($"[{storeName}] {file.RelativePath} message {ordinal}: {ex.Message}");
                 // If a failed parse left the stream where it was, another attempt would fail at
                 // the same spot forever, so the walk stops instead of spinning.

@@ -31,6 +31,23 @@ public class MailFolderCrawlTests
     }
 
     [Fact]
+    public void AFileThatCannotBeReadKeepsItsMessagesAndLeavesTheCrawlIncomplete()
+    {
+        TestEnv.NewHome();
+        var folder = MailFolder.Create();
+        using var index = new SearchIndex(TestEnv.TempDir("index"));
+        MailFolder.Crawl(folder, index);
+
+        // A link to nowhere stands in for a file that cannot be read when the crawl comes to it.
+        var work = Path.Combine(folder, "Inbox.sbd", "Work.mbox");
+        File.Move(work, work + ".away");
+        File.CreateSymbolicLink(work, work + ".gone");
+        var unread = MailFolder.Crawl(folder, index);
+        Assert.Equal((false, 0, 1), (unread.Completed, unread.Deleted, unread.Errors));
+        Assert.Single(index.Search(new SearchRequest { Query = "kickoff" }).Hits);
+    }
+
+    [Fact]
     public void MessagesWhoseKeysCollideAreBothIndexedAndPreviewed()
     {
         TestEnv.NewHome();

@@ -62,6 +62,8 @@ public sealed class XstStoreCrawler
         var errors = 0;
         var ioFailure = false;
         var staleFailure = false;
+        // Set when a unit's folder or messages could not be read, whatever the error.
+        var unreadUnit = false;
         string? currentFolder = null;
         long lastReportTicks = 0;
 
@@ -126,6 +128,7 @@ public sealed class XstStoreCrawler
             {
                 Interlocked.Add(ref errors, unit.Count);
                 Log.Warn($"[{storeName}] folder '{unit.Folder.Path}' unreadable: {ex.Message}");
+                Volatile.Write(ref unreadUnit, true);
                 if (IsIo(ex)) Volatile.Write(ref ioFailure, true);
                 if (IsStale(ex)) Volatile.Write(ref staleFailure, true);
                 return;
@@ -134,7 +137,7 @@ public sealed class XstStoreCrawler
             // worker wrote last.
             currentFolder = unit.Folder.Path;
 
-            using var enumerator = SafeEnumerate(folder, unit, storeName, ref errors);
+            using var enumerator = SafeEnumerate(folder, unit, storeName, ref errors, ref unreadUnit);
             while (true)
             {
                 ct.ThrowIfCancellationRequested();
@@ -148,6 +151,7 @@ public sealed class XstStoreCrawler
                 {
                     Interlocked.Increment(ref errors);
                     Log.Warn($"[{storeName}] enumeration failed in '{unit.Folder.Path}': {ex.Message}");
+                    Volatile.Write(ref unreadUnit, true);
                     if (IsIo(ex)) Volatile.Write(ref ioFailure, true);
                     if (IsStale(ex)) Volatile.Write(ref staleFailure, true);
                     break;
@@ -213,9 +217,9 @@ public sealed class XstStoreCrawler
                 CancellationToken = ct,
             };
             Parallel.ForEach(units, parallel, Process);
-            // An I/O or stale-data failure leaves completed false, which keeps the deletion pass
-            // from removing items that were simply not read.
-            completed = !ioFailure && !staleFailure;
+            // An I/O or stale-data failure, or any unit left unread, leaves completed false, which
+            // keeps the deletion pass from removing items that were simply not read.
+            completed = !ioFailure && !staleFailure && !unreadUnit;
         }
         catch (OperationCanceledException)
         {
@@ -280,10 +284,10 @@ public sealed class XstStoreCrawler
         => ex is XstStaleDataException || ex.InnerException is XstStaleDataException;
 
     /// <summary>
-    /// Returns an empty enumerator and counts the whole unit as errors when the folder's messages
-    /// cannot be listed.
+    /// Returns an empty enumerator, counts the whole unit as errors and marks it unread when the
+    /// folder's messages cannot be listed.
     /// </summary>
-    private static IEnumerator<XstMessage> SafeEnumerate(XstFolder folder, WorkUnit unit, string storeName, ref int errors)
+    private static IEnumerator<XstMessage> SafeEnumerate(XstFolder folder, WorkUnit unit, string storeName, ref int errors, ref bool unreadUnit)
     {
         try
         {
@@ -295,6 +299,7 @@ public sealed class XstStoreCrawler
         {
             Interlocked.Add(ref errors, unit.Count);
             Log.Warn($"[{storeName}] cannot read messages of '{unit.Folder.Path}': {ex.Message}");
+            Volatile.Write(ref unreadUnit, true);
             return Enumerable.Empty<XstMessage>().GetEnumerator();
         }
     }

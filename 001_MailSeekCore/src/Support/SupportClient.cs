@@ -67,8 +67,8 @@ public sealed class SupportClient
     public static string? TokenOf(string url)
     {
         // This matches the first "t=" anywhere in the URL, including one inside a longer parameter
-        // name such as "at=". The value is returned still percent-encoded.
+        // name such as "at=". The value is returned unescaped, as CheckAsync escapes it again.
         int i = url.IndexOf("t=", StringComparison.Ordinal);
-        return i < 0 ? null : url[(i + 2)..].Split('&')[0];
+        return i < 0 ? null : Uri.UnescapeDataString(url[(i + 2)..].Split('&')[0]);
     }
 }

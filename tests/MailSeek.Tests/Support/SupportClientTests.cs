@@ -52,6 +52,7 @@ public sealed class SupportClientTests(SupportClientTests.Server server) : IClas
 
     [Theory]
     [InlineData("http://h/api/tickets/1?t=abc&lang=en", "abc")]
+    [InlineData("http://h/api/tickets/1?t=a%2Bb%3D", "a+b=")]
     [InlineData("http://h/api/tickets/1", null)]
     public void TokenOfTakesTheTokenParameter(string url, string? token) =>
         Assert.Equal(token, SupportClient.TokenOf(url));

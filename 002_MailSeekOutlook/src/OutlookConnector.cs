@@ -609,7 +609,8 @@ public sealed partial class OutlookConnector : IDisposable
     /// does not serve a store with that key.</summary>
     public Task<int> CrawlStoreViaOutlookAsync(string storeKey, CancellationToken ct)
     {
-        var info = _stores.Values.FirstOrDefault(s => StoreKey.For(s.FilePath) == storeKey);
+        // The store map is read on the STA thread, which rebuilds it when a live item arrives.
+        var info = _sta.Invoke(() => _stores.Values.FirstOrDefault(s => StoreKey.For(s.FilePath) == storeKey));
         if (info is null) return Task.FromResult(0);
         return SweepStoreAsync(info, DateTime.MinValue, ct);
     }

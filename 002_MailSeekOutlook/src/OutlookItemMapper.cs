@@ -207,6 +207,8 @@ public static class OutlookItemMapper
             Bytes(pa, PrConversationId),
             Bytes(pa, PrConversationIndex),
             kind == "mail" ? subject : null);
+        // The property accessor is not read after this.
+        OutlookInterop.Release(pa);
 
         // The node id is read only from entry ids of the file-store provider; for every other
         // store it stays 0, which sends the item down the lookup and key fallbacks below.
@@ -368,6 +370,7 @@ public static class OutlookItemMapper
         {
             // Partial recipient lists are better than none.
         }
+        finally { OutlookInterop.Release(recipients); }
     }
 
     private static void MapAttachments(
@@ -422,6 +425,7 @@ public static class OutlookItemMapper
         {
             // Attachments are best effort.
         }
+        finally { OutlookInterop.Release(attachments); }
     }
 
     /// <summary>

@@ -456,7 +456,8 @@ public sealed class MailboxFolderSource : IMailSource
 
         int deleted = 0;
         // Deletions and the cache save happen only after a full pass. A cancelled crawl, or one
-        // that could not read a file, has not seen every Nid, and deleting the unseen ones would drop messages that are still on disk.
+        // that could not read a file, has not seen every Nid, and deleting the unseen ones would
+        // drop messages that are still on disk.
         if (completed)
         {
             if (progress is not null)

@@ -231,11 +231,12 @@ public sealed class IndexCoordinator : IDisposable
                 {
                     var name = st.DisplayName;
                     var at = name.IndexOf('@');
-                    // A name beginning with '@' or without one is skipped; the address ends at the
-                    // first space after it.
+                    // A name beginning with '@' or without one is skipped; the address starts after
+                    // the last space before it and ends at the first space after it.
                     if (at <= 0) continue;
+                    var start = name.LastIndexOf(' ', at) + 1;
                     var end = name.IndexOf(' ', at);
-                    own.Add((end < 0 ? name : name[..end]).Trim());
+                    own.Add((end < 0 ? name[start..] : name[start..end]).Trim());
                 }
             }
             return own;
@@ -324,7 +325,8 @@ public sealed class IndexCoordinator : IDisposable
         if (st is null) return;
         _settings.Stores.RemoveAll(s => StoreKey.Normalize(s.Path) == StoreKey.Normalize(st.Path));
         _settings.Save();
-        try { _index.DeleteStore(key); _index.Commit(); } catch { }
+        try { _index.DeleteStore(key); _index.Commit(); }
+        catch (Exception ex) { Log.Warn($"could not remove store {key}: {ex.Message}"); }
         lock (_gate) _state.Stores.Remove(key);
         _state.Save();
         RefreshStores();
@@ -364,8 +366,8 @@ public sealed class IndexCoordinator : IDisposable
 
     public void CancelCurrent() => _current?.Cancel();
 
-    /// <summary>Runs sync passes until no further pass was asked for; with a store key, only
-    /// that store is looked at.</summary>
+    /// <summary>Runs sync passes until no further pass was asked for; with a store key, the first
+    /// pass looks at only that store.</summary>
     public async Task SyncAsync(bool force, CancellationToken ct, string? onlyStoreKey = null)
     {
         // Zero timeout: a second caller never queues behind a running crawl. It marks that another
@@ -398,6 +400,9 @@ public sealed class IndexCoordinator : IDisposable
                 // Only the first pass of a forced sync is forced; a repeat caused by a request
                 // queued meanwhile is judged like a timer poll.
                 force = false; // queued passes are ordinary poll-driven ones
+                // Such a request was for every store, so a repeat after a single-store pass looks
+                // at all of them.
+                onlyStoreKey = null;
             } while (_syncRequested && !ct.IsCancellationRequested);
         }
         finally
@@ -405,6 +410,9 @@ public sealed class IndexCoordinator : IDisposable
             _current = null;
             _crawlGate.Release();
         }
+        // A request that came after the last check above but before the release found the gate
+        // taken and only set the flag; it gets its pass now.
+        if (_syncRequested && !ct.IsCancellationRequested) RequestSync(force: false);
     }
 
     /// <param name="bypassCooldown">Look at every store that looks changed even if it was crawled
@@ -513,10 +521,17 @@ public sealed class IndexCoordinator : IDisposable
             var length = sourceStamp.Length;
             var mem = SystemMemory.Query();
             Log.Info($"[{st.DisplayName}] starting crawl of {st.Path} ({length / 1_048_576.0:N0} MB{(access.OpenInOutlook ? ", open in Outlook, reading through its lock" : "")}); profile '{profile.Name}': {profile.Describe()}; free memory {MemoryStatus.Format(mem.AvailableBytes)} of {MemoryStatus.Format(mem.TotalBytes)}");
-            var result = await Task.Run(() => source.Crawl(_index, options, progress, ct, st.DisplayName), ct).ConfigureAwait(false);
-            // Not reset if the crawl throws; the exception leaves the pass and SyncAsync through
-            // the finally block, and IsBusy stays true until the next crawl ends.
-            IsBusy = false;
+            CrawlResult result;
+            try { result = await Task.Run(() => source.Crawl(_index, options, progress, ct, st.DisplayName), ct).ConfigureAwait(false); }
+            catch (Exception ex)
+            {
+                // A crawl that throws leaves the store interrupted or failed, not indexing; the
+                // exception still leaves the pass.
+                var cancelled = ex is OperationCanceledException;
+                Update(st, s => { s.State = cancelled ? StoreState.Waiting : StoreState.Error; s.Detail = cancelled ? "Interrupted" : ex.Message; });
+                throw;
+            }
+            finally { IsBusy = false; }
             crawled++;
 
             // Set for every outcome, so the cooldown check still needs LastCrawlCompleted to tell

@@ -44,6 +44,30 @@ public class IndexCoordinatorTests
     }
 
     [Fact]
+    public async Task ARequestDuringASingleStorePassHasEveryStoreLookedAt()
+    {
+        TestEnv.NewHome();
+        var (watched, other) = (MailFolder.Create(), MailFolder.Create());
+        var settings = new AppSettings { Stores = [new StoreSetting { Path = watched, Kind = "mailbox" }, new StoreSetting { Path = other, Kind = "mailbox" }] };
+        using var index = new SearchIndex(TestEnv.TempDir("index"));
+        using var coordinator = new IndexCoordinator(index, settings, SyncState.Load());
+        var cooldown = IndexCoordinator.RescanCooldown;
+        IndexCoordinator.RescanCooldown = TimeSpan.Zero;
+        try
+        {
+            await coordinator.SyncAsync(false, CancellationToken.None);
+            File.WriteAllText(Path.Combine(other, "Sent", "new.eml"), MailFolder.Eml("Walrus", "New mail.", id: "walrus@example.com"));
+            // A request for every store arrives while the watcher's pass of one store holds the gate.
+            var asked = false;
+            coordinator.StoreChanged += st => { if (!asked) { asked = true; _ = coordinator.SyncAsync(false, CancellationToken.None); } };
+            await coordinator.SyncAsync(false, CancellationToken.None, StoreKey.For(watched));
+            Assert.True(asked);
+            Assert.Equal(8, coordinator.GetStoreByPath(other)!.DocCount);
+        }
+        finally { IndexCoordinator.RescanCooldown = cooldown; }
+    }
+
+    [Fact]
     public void AManualStoreIsCrawledWhenAdded()
     {
         TestEnv.NewHome();

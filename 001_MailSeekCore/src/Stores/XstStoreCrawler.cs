@@ -22,13 +22,16 @@ public sealed class XstStoreCrawler
 
         List<FolderInfo> folders;
         StoreState state;
+        // Set when the folder walk could not list a folder's subfolders or read a subfolder's name
+        // or count.
+        var unreadFolder = false;
         try
         {
             // The saved state is loaded before the file is opened, so a failure in either step
             // returns a failed result without touching the index.
             state = index.LoadStoreState(storeKey);
             using var file = Open(store.Path);
-            folders = EnumerateFolders(file, options);
+            folders = EnumerateFolders(file, options, ref unreadFolder);
         }
         catch (Exception ex)
         {
@@ -62,8 +65,9 @@ public sealed class XstStoreCrawler
         var errors = 0;
         var ioFailure = false;
         var staleFailure = false;
-        // Set when a unit's folder or messages could not be read, whatever the error.
-        var unreadUnit = false;
+        // Set when a unit's folder or messages could not be read, whatever the error, or when the
+        // folder walk left a folder unread.
+        var unreadUnit = unreadFolder;
         string? currentFolder = null;
         long lastReportTicks = 0;
 
@@ -331,11 +335,11 @@ public sealed class XstStoreCrawler
     private sealed record FolderInfo(string Path, uint[] NidChain, int Count);
     private sealed record WorkUnit(FolderInfo Folder, int Start, int Count);
 
-    private List<FolderInfo> EnumerateFolders(XstFile file, CrawlOptions options)
+    private List<FolderInfo> EnumerateFolders(XstFile file, CrawlOptions options, ref bool unreadFolder)
     {
         var (root, rootChain) = FindIpmRoot(file.RootFolder);
         var list = new List<FolderInfo>();
-        Walk(root, "", rootChain, list, options, 0);
+        Walk(root, "", rootChain, list, options, 0, ref unreadFolder);
         return list;
     }
 
@@ -387,7 +391,7 @@ public sealed class XstStoreCrawler
         return best != null ? (best, bestChain) : (root, new List<uint>());
     }
 
-    private static void Walk(XstFolder folder, string path, List<uint> chain, List<FolderInfo> list, CrawlOptions options, int depth)
+    private static void Walk(XstFolder folder, string path, List<uint> chain, List<FolderInfo> list, CrawlOptions options, int depth, ref bool unreadFolder)
     {
         // Depth limit guards against cyclic or very deep folder structures.
         if (depth > 40) return;
@@ -395,7 +399,9 @@ public sealed class XstStoreCrawler
         try { subfolders = folder.Folders; }
         catch (Exception ex)
         {
+            // The subtree goes unread, so the crawl cannot be complete.
             Log.Warn("cannot list subfolders of '" + path + "': " + ex.Message);
+            unreadFolder = true;
             return;
         }
 
@@ -403,7 +409,7 @@ public sealed class XstStoreCrawler
         {
             string name;
             try { name = (subfolder.DisplayName ?? "").Trim(); }
-            catch { continue; }
+            catch { unreadFolder = true; continue; }
             if (name.Length == 0) name = "(unnamed)";
             if (options.IsExcludedFolderName(name)) continue;
             var subPath = path.Length == 0 ? name : path + "\\" + name;
@@ -412,12 +418,13 @@ public sealed class XstStoreCrawler
             chain.Add(subfolder.NidValue);
 
             var count = 0;
-            // A count that cannot be read stays 0, which gives the folder no work units.
+            // A count that cannot be read stays 0, which gives the folder no work units and leaves
+            // the crawl incomplete.
             try { count = subfolder.ContentCount; }
-            catch { /* skip unreadable counts */ }
+            catch { unreadFolder = true; }
 
             list.Add(new FolderInfo(subPath, chain.ToArray(), count));
-            Walk(subfolder, subPath, chain, list, options, depth + 1);
+            Walk(subfolder, subPath, chain, list, options, depth + 1, ref unreadFolder);
             chain.RemoveAt(chain.Count - 1);
         }
     }

@@ -137,9 +137,9 @@ public static class SearchQueryBuilder
                     }
                     break;
                 case "direction" or "dir":
-                    // The direction is written straight into the local. A value that is not a
-                    // direction word leaves the token in the free text.
-                    if (TryParseDirection(value, out direction)) { }
+                    // A value that is not a direction word leaves the direction as it was and the
+                    // token in the free text.
+                    if (TryParseDirection(value, out var parsed)) direction = parsed;
                     else consume = false;
                     break;
                 case "type" or "kind" or "is":

@@ -9,7 +9,8 @@ namespace MailSeek.Core.Stores;
 /// </summary>
 public static class StoreDiscovery
 {
-    /// <summary>subkey name -&gt; account/profile name, for matching keys to display names.</summary>
+    /// <summary>subkey name -&gt; the data file path the account subkey holds, for finding a store's
+    /// file from its record key.</summary>
     public static IReadOnlyDictionary<string, string> ProfileSectionPaths()
     {
         // Keys compare case-insensitively, so the same account subkey seen under several Office
@@ -37,7 +38,7 @@ public static class StoreDiscovery
                         foreach (var nameValue in new[] { "001f6700", "001f6610" })
                         {
                             // A value of two bytes or fewer holds at most one UTF-16 character, so
-                            // it is never read as a name.
+                            // it is never read as a path.
                             if (acct.GetValue(nameValue) is byte[] b && b.Length > 2)
                             {
                                 // The registry value is UTF-16 with a terminating NUL; stripping
@@ -52,7 +53,7 @@ public static class StoreDiscovery
                 }
             }
         }
-        catch { /* registry unavailable — sections stay unnamed */ }
+        catch { /* registry unavailable — no section is mapped */ }
         return map;
     }
 
@@ -132,10 +133,11 @@ public static class StoreDiscovery
                 // fewer.
                 if (key.GetValue(valueName) is byte[] b && b.Length > 2)
                 {
-                    // 001f… values are PT_UNICODE, 001e… values are PT_STRING8 — trim the trailing NULs.
+                    // 001f… values are PT_UNICODE, 001e… values are PT_STRING8 in the ANSI code page —
+                    // trim the trailing NULs.
                     var s = valueName.StartsWith("001f", StringComparison.OrdinalIgnoreCase)
                         ? Encoding.Unicode.GetString(b)
-                        : Encoding.Default.GetString(b);
+                        : (CodePagesEncodingProvider.Instance.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage) ?? Encoding.Default).GetString(b);
                     // Both empty and partial paths are allowed through here; Discover filters them
                     // out later.
                     result.Add(s.TrimEnd('\0'));

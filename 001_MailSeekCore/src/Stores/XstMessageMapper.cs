@@ -126,6 +126,7 @@ public static class XstMessageMapper
 				}
 			}
 		}
+		catch (IOException) { throw; }
 		catch { /* recipient table unreadable → fall through to simple props */ }
 		// No readable recipient rows for a list: fall back to its display string.
 		if (to.Count == 0) to.AddRange(SplitDisplayNames(msg.To));

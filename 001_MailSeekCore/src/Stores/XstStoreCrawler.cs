@@ -23,15 +23,15 @@ public sealed class XstStoreCrawler
         List<FolderInfo> folders;
         StoreState state;
         // Set when the folder walk could not list a folder's subfolders or read a subfolder's name
-        // or count.
-        var unreadFolder = false;
+        // or count, or when a unit's folder or messages could not be read, whatever the error.
+        var unreadUnit = false;
         try
         {
             // The saved state is loaded before the file is opened, so a failure in either step
             // returns a failed result without touching the index.
             state = index.LoadStoreState(storeKey);
             using var file = Open(store.Path);
-            folders = EnumerateFolders(file, options, ref unreadFolder);
+            folders = EnumerateFolders(file, options, ref unreadUnit);
         }
         catch (Exception ex)
         {
@@ -65,9 +65,6 @@ public sealed class XstStoreCrawler
         var errors = 0;
         var ioFailure = false;
         var staleFailure = false;
-        // Set when a unit's folder or messages could not be read, whatever the error, or when the
-        // folder walk left a folder unread.
-        var unreadUnit = unreadFolder;
         string? currentFolder = null;
         long lastReportTicks = 0;
 
@@ -221,7 +218,7 @@ public sealed class XstStoreCrawler
                 CancellationToken = ct,
             };
             Parallel.ForEach(units, parallel, Process);
-            // An I/O or stale-data failure, or any unit left unread, leaves completed false, which
+            // An I/O or stale-data failure, or anything left unread, leaves completed false, which
             // keeps the deletion pass from removing items that were simply not read.
             completed = !ioFailure && !staleFailure && !unreadUnit;
         }

@@ -1,52 +1,48 @@
-using MailSeek.Core.Settings;
+using MailSeek.Core.Indexing;
+using MailSeek.Core.Models;
 using MailSeek.Core.Search;
+using MailSeek.Core.Stores;
+using MailSeek.Core.Sync;
 
 namespace MailSeek.Core.Sources;
 
-/// <summary>Write time and length of a source, compared against the last
-/// completed crawl.</summary>
-public readonly record struct SourceStamp(DateTime? WriteTimeUtc, long Length)
+/// <summary>A place mail lives: an Outlook data file, a folder of parted stores, or an IMAP account.</summary>
+public interface IMailSource
 {
     /// <summary>
-    /// Any change in write time or length, or an unfinished last crawl, forces a rescan; a null
-    /// write time matches only a null recorded time.
+    /// The key is used to look a source up, and list_accounts lets a search be narrowed by it, so
+    /// it has to stay stable.
     /// </summary>
-    public bool Matches(StoreSyncInfo info) =>
-        info.LastCrawlCompleted &&
-        info.FileWriteTimeUtcAtCrawl == WriteTimeUtc &&
-        info.FileLengthAtCrawl == Length;
+    string Key { get; }
+    string Path { get; }
+    string Kind { get; }
+    string DefaultDisplayName { get; }
+
+    bool Exists { get; }
+    long Length { get; }
+
+    StoreAccess Probe();
+    SourceStamp Stamp();
+
+    CrawlResult Crawl(SearchIndex index, CrawlOptions options, IProgress<CrawlProgress>? progress, CancellationToken ct, string? displayName);
+
+    PreviewContent? TryPreview(SearchHit hit);
+    Task<string> OpenAsync(SearchHit hit);
+    Task<ActionOutcome> ActAsync(SearchHit hit, MailAction action);
 }
 
-public static class SourceFactory
+/// <summary>
+/// Every action goes through ActAsync, which reports its result as an ActionOutcome.
+/// </summary>
+public enum MailAction { Reply, ReplyAll, Forward, Flag, ClearFlag, Move }
+
+/// <summary>The three kinds there are, as they travel in saved settings.</summary>
+public static class SourceKinds
 {
     /// <summary>
-    /// Choose the source kind for a configured source path: an imap:// locator
-    /// is an IMAP account, a folder is a directory mailbox, a .pst or .ost file
-    /// is an Outlook data file, anything else is a mailbox.
+    /// Persisted in saved settings, so these values must never change.
     /// </summary>
-    public static string KindOf(string path)
-    {
-        if (path.StartsWith("imap://", StringComparison.OrdinalIgnoreCase))
-            return "imap";
-        // An existing folder is a mailbox even if its name ends in .pst.
-        if (Directory.Exists(path))
-            return "mailbox";
-        var ext = Path.GetExtension(path);
-        return ext.Equals(".pst", StringComparison.OrdinalIgnoreCase)
-            || ext.Equals(".ost", StringComparison.OrdinalIgnoreCase) ? "pst" : "mailbox";
-    }
-
-    public static IMailSource Create(
-        string path,
-        string? kind = null,
-        Func<SearchHit, string, Task<string>>? outlookOpener = null,
-        Func<SearchHit, string, MailAction, Task<ActionOutcome>>? outlookActor = null,
-        AppSettings? settings = null) =>
-        (string.IsNullOrWhiteSpace(kind) ? KindOf(path) : kind) switch
-        {
-            "imap" => new Imap.ImapSource(
-                settings?.Accounts.FirstOrDefault(a => string.Equals(a.Key, path, StringComparison.OrdinalIgnoreCase)) ?? new MailAccountSetting { Key = path }, null),
-            "mailbox" => new MailboxFolderSource(path),
-            _ => new OutlookDataFileSource(path, outlookOpener, outlookActor),
-        };
+    public const string OutlookDataFile = "pst";
+    public const string MailboxFolder = "mailbox";
+    public const string ImapAccount = "imap";
 }

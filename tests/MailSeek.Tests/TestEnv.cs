@@ -28,7 +28,7 @@ public static class TestEnv
     /// <summary>The program as its own build left it: the copy beside the tests lacks what the
     /// web stand-ins referenced here take from their shared framework.</summary>
     static readonly string MseekDll = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "..",
-        "003_MailSeekCli", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "mseek.dll"));
+        "MailSeek.Cli", "bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net10.0", "mseek.dll"));
 
     /// <summary>Runs <c>mseek</c> with HOME at <paramref name="home"/>; returns its exit code and output.</summary>
     public static (int Code, string Out, string Err) Mseek(string home, string? stdin, params string[] args)

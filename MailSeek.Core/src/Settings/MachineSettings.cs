@@ -111,7 +111,7 @@ public static class MachineSettings
     /// </summary>
     static List<string> List(object value) => value switch
     {
-        string[] array => array.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()).ToList(),
+        string[] entries => entries.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()).ToList(),
         _ => Text(value).Split([';', '|'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList(),
     };
 

@@ -21,7 +21,7 @@ public sealed record PerformanceProfile(
 {
     const long MB = 1048576L;
 
-    const long GB = 1024L * 1048576L;
+    const long GB = 1024L * MB;
 
     /// <summary>Fixed per-store cost: Lucene readers, the `.pst`/`.ost` B-tree cache and the
     /// writer's in-memory document structures — roughly what a small on-disk store holds once
@@ -37,8 +37,8 @@ public sealed record PerformanceProfile(
     /// An estimate, not a measurement.
     /// </summary>
     public long EstimatedPeakBytes => BaseProcessBytes
-        + (long)IndexBufferMB * MB
-        + (long)Threads * ((long)BlockCacheMB * MB + PerThreadPagesBytes);
+        + IndexBufferMB * MB
+        + Threads * (BlockCacheMB * MB + PerThreadPagesBytes);
 
     /// <summary>
     /// Resolves the profile the app should actually run under, from persisted settings.
@@ -78,7 +78,7 @@ public sealed record PerformanceProfile(
                 // only null inherits from auto.
                 bool gc = settings.ServerGC ?? auto.ServerGC;
                 // The setting is in MB and the profile holds bytes, so 2048 becomes 2,147,483,648.
-                long floor = settings.MinFreeMemoryMB > 0 ? (long)settings.MinFreeMemoryMB * MB : auto.MinFreeBytes;
+                long floor = settings.MinFreeMemoryMB > 0 ? settings.MinFreeMemoryMB * MB : auto.MinFreeBytes;
                 return new PerformanceProfile("custom", threads, cache, buffer, gc, floor);
             }
             default:

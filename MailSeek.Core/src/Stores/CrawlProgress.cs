@@ -12,7 +12,7 @@ public sealed class MemoryGuard(long minFreeBytes)
 	{
 		// A floor of zero or less turns the guard off.
 		if (_minFree <= 0) return MemoryPressure.Normal;
-		// The cached reading (2000, presumably milliseconds) keeps frequent checks cheap; the wait
+		// The cached reading (2000 milliseconds) keeps frequent checks cheap; the wait
 		// loop below queries fresh each time.
 		long avail = Diagnostics.SystemMemory.QueryCached(2000).AvailableBytes;
 		// Tight starts below 1.5 times the floor. For example, a 1 GB floor gives Critical under 1

@@ -508,7 +508,7 @@ public sealed class IndexCoordinator : IDisposable
                 // Outlook is sharing the machine: no more than four crawl threads.
                 options.MaxDegreeOfParallelism = Math.Min(options.MaxDegreeOfParallelism, 4);
             }
-            foreach (var ex in _settings.ExcludedFolders) options.ExcludedFolderNames.Add(ex);
+            foreach (var folder in _settings.ExcludedFolders) options.ExcludedFolderNames.Add(folder);
             if (profileChanged)
                 Log.Info($"[{st.DisplayName}] re-reading every item: index profile changed from '{info.IndexProfile ?? "none"}' to '{profileStamp}'");
 

@@ -5,7 +5,6 @@ using Lucene.Net.Analysis.Miscellaneous;
 using Lucene.Net.Analysis.Standard;
 using Lucene.Net.Analysis.TokenAttributes;
 using Lucene.Net.Analysis.Util;
-using Lucene.Net.Util;
 using MailSeek.Core.Models;
 
 namespace MailSeek.Core.Indexing;
@@ -92,8 +91,8 @@ public sealed class AddressAnalyzer : Analyzer
 {
 	protected override TokenStreamComponents CreateComponents(string fieldName, TextReader reader)
 	{
-		var source = new WhitespaceTokenizer(LuceneVersion.LUCENE_48, reader);
-		TokenStream stream = new LowerCaseFilter(LuceneVersion.LUCENE_48, source);
+		var source = new WhitespaceTokenizer(LuceneConst.Version, reader);
+		TokenStream stream = new LowerCaseFilter(LuceneConst.Version, source);
 		return new TokenStreamComponents(source, stream);
 	}
 }
@@ -104,7 +103,7 @@ public static class MailAnalyzer
 	public static Analyzer Create()
 	{
 		// An empty stop set keeps words such as "the" or "to" searchable.
-		var standard = new StandardAnalyzer(LuceneVersion.LUCENE_48, CharArraySet.Empty);
+		var standard = new StandardAnalyzer(LuceneConst.Version, CharArraySet.Empty);
 		var address = new AddressAnalyzer();
 
 		var perField = new Dictionary<string, Analyzer>();

@@ -194,7 +194,7 @@ public sealed class EncryptedDirectory : BaseDirectory
                 // Adds the block number big-endian from the last byte; a carry out of byte 0 is
                 // dropped, so the counter wraps modulo 2^128. For example, a last nonce byte of
                 // 0xFF plus block 1 becomes 0x00 and carries 1 into byte 14.
-                var sum = (ulong)target[i] + (add & 0xFF);
+                var sum = target[i] + (add & 0xFF);
                 target[i] = (byte)sum;
                 add = (add >> 8) + (sum >> 8);
             }

@@ -9,7 +9,7 @@ using System.Globalization;
 /// </summary>
 public sealed class SearchRequest
 {
-    /// <summary>Free text, possibly with field prefixes, date phrases and quotes — see QueryParser.</summary>
+    /// <summary>Free text, possibly with field prefixes, date phrases and quotes — see SearchQueryBuilder.</summary>
     public string Query
     {
         get; set;

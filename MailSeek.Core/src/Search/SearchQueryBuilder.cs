@@ -64,8 +64,7 @@ public static class SearchQueryBuilder
         var direction = req.Direction;
 
         var must = new BooleanQuery();
-        // Despite its name, this collects the text that was not taken up as field tokens.
-        var consumed = new StringBuilder();   // what's left of the query once tokens are pulled out
+        var leftover = new StringBuilder();   // what's left of the query once tokens are pulled out
         int pos = 0;
 
         foreach (Match m in FieldRx.Matches(free))
@@ -176,14 +175,14 @@ public static class SearchQueryBuilder
             {
                 // Text between the previous token and this one is kept, and the token itself is
                 // dropped from the free text.
-                consumed.Append(free, pos, m.Index - pos);
+                leftover.Append(free, pos, m.Index - pos);
                 pos = m.Index + m.Length;
             }
         }
         // Appends the tail after the last consumed token; with no matches this is the whole query.
-        consumed.Append(free, pos, free.Length - pos);
+        leftover.Append(free, pos, free.Length - pos);
 
-        var remainder = consumed.ToString().Trim();
+        var remainder = leftover.ToString().Trim();
         if (remainder.Length > 0)
             AddIf(must, FreeTextQuery(analyzer, remainder));
 
@@ -341,12 +340,11 @@ public static class SearchQueryBuilder
         if (string.IsNullOrWhiteSpace(query)) return Array.Empty<string>();
 
         // Plain free text and values under a content field count; values under other fields are skipped.
-        var src = query;
         var searchable = new StringBuilder();
         int cursor = 0;
-        foreach (Match m in FieldRx.Matches(src))
+        foreach (Match m in FieldRx.Matches(query))
         {
-            searchable.Append(src, cursor, m.Index - cursor);
+            searchable.Append(query, cursor, m.Index - cursor);
             var field = m.Groups["field"].Value;
             var value = m.Groups["q"].Success ? m.Groups["q"].Value : m.Groups["v"].Value;
             // Values under content fields are padded with spaces so they never join the
@@ -354,7 +352,7 @@ public static class SearchQueryBuilder
             if (ContentFields.Contains(field)) searchable.Append(' ').Append(value).Append(' ');
             cursor = m.Index + m.Length;
         }
-        searchable.Append(src, cursor, src.Length - cursor);
+        searchable.Append(query, cursor, query.Length - cursor);
 
         // Query syntax characters are blanked so they never reach the analyzer as part of a word.
         var text = searchable.ToString()
@@ -442,7 +440,7 @@ public static class SearchQueryBuilder
     private static Query? FreeTextQuery(Analyzer analyzer, string free)
     {
         var fields = IndexFields.FreeTextBoosts.Keys.ToArray();
-        var parser = new MultiFieldQueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48, fields, analyzer,
+        var parser = new MultiFieldQueryParser(LuceneConst.Version, fields, analyzer,
             IndexFields.FreeTextBoosts.ToDictionary(k => k.Key, v => v.Value))
         {
             DefaultOperator = Operator.AND,     // all terms must match

@@ -6,7 +6,7 @@ using MailSeek.Core.Sync;
 
 namespace MailSeek.Core.Sources;
 
-/// <summary>A place mail lives: an Outlook data file, a folder of parted stores, or an IMAP account.</summary>
+/// <summary>A place mail lives: an Outlook data file, a folder of mail files, or an IMAP account.</summary>
 public interface IMailSource
 {
     /// <summary>

@@ -144,18 +144,18 @@ public sealed class MailboxFolderSource : IMailSource
 
             foreach (var entry in entries)
             {
-                FileInfo fiX;
+                FileInfo fi;
                 try
                 {
                     if (Directory.Exists(entry)) { pending.Push(entry); continue; }
-                    fiX = new FileInfo(entry);
+                    fi = new FileInfo(entry);
                 }
                 catch { continue; }
                 // Directories are pushed before the attribute test, so a hidden directory is still
                 // walked; only hidden or system files are skipped.
-                if ((fiX.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0) continue;
-                if (Classify(fiX, out var mboxX, out var msgX))
-                    yield return new MailFile(fiX, System.IO.Path.GetRelativePath(_root, fiX.FullName), mboxX, msgX);
+                if ((fi.Attributes & (FileAttributes.Hidden | FileAttributes.System)) != 0) continue;
+                if (Classify(fi, out var mbox, out var msg))
+                    yield return new MailFile(fi, System.IO.Path.GetRelativePath(_root, fi.FullName), mbox, msg);
             }
         }
     }
@@ -507,8 +507,8 @@ public sealed class MailboxFolderSource : IMailSource
 
         if (file.IsMsg)
         {
-            var o = MsgFile.Parse(file.Info.FullName);
-            yield return MapMsg(o, ClaimNid(owners, file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
+            var message = MsgFile.Parse(file.Info.FullName);
+            yield return MapMsg(message, ClaimNid(owners, file.RelativePath), version, file.Info.Length, folder, storeName, attachments,
                 file.Info.LastWriteTime);
             yield break;
         }

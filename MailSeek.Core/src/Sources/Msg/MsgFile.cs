@@ -12,8 +12,8 @@ public static class MsgFile
 {
     static MsgFile()
     {
-        //DOC: .NET 5+ does not ship the legacy encodings - "ANSI" strings and HTML in a non-Unicode
-        //DOC: body are routinely windows-1252, which needs the code page provider.
+        // .NET 5+ does not ship the legacy encodings - "ANSI" strings and HTML in a non-Unicode
+        // body are routinely windows-1252, which needs the code page provider.
         try { Encoding.RegisterProvider(CodePagesEncodingProvider.Instance); } catch { }
     }
 
@@ -21,8 +21,8 @@ public static class MsgFile
     {
         try
         {
-            //DOC: A MSG is an OLE compound file, anything else would not be usefully readable anyhow.
-            //DOC: Opened with read sharing so a message shown by Outlook can still be indexed.
+            // A MSG is an OLE compound file, anything else would not be usefully readable anyhow.
+            // Opened with read sharing so a message shown by Outlook can still be indexed.
             using var s = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             Span<byte> magic = stackalloc byte[8];
             // A short read means the file is too small to be a compound file.
@@ -39,7 +39,7 @@ public static class MsgFile
         var root = new PropertyBag(file, file.Root, headerBytes: 32);
         Encoding enc = root.CodePage();
 
-        //DOC: Recipients and attachments are the recipient-n / attach-n storages, one per item, indexed
+        // Recipients and attachments are the recipient-n / attach-n storages, one per item, indexed
         var recipients = new List<MsgRecipient>();
         var attachments = new List<MsgAttachment>();
         // Ordinal ordering by storage name keeps recipients and attachments in their stored
@@ -54,7 +54,7 @@ public static class MsgFile
                 // A name containing '@' is used as the address only when no address property
                 // exists.
                 if (addr.Length == 0 && name.Contains('@')) addr = name;
-                //DOC: A display name that merely repeats the address adds nothing to search for.
+                // A display name that merely repeats the address adds nothing to search for.
                 if (addr.Length > 0 && name.Equals(addr, StringComparison.OrdinalIgnoreCase)) name = "";
                 // The recipient type defaults to 1 when absent.
                 recipients.Add(new MsgRecipient(name, addr, r.GetInt32(0x0C15) ?? 1));
@@ -73,8 +73,8 @@ public static class MsgFile
                 // added twice.
                 if (embedded && !name.EndsWith(".msg", StringComparison.OrdinalIgnoreCase)) name += ".msg";
 
-                //DOC: Embedded messages have no inline payload, so their size comes from the
-                //DOC: attachment size property.
+                // Embedded messages have no inline payload, so their size comes from the
+                // attachment size property.
                 byte[]? inline = embedded ? null : a.GetBinary(0x3701);
                 // Without an inline payload or a size property the size is 0.
                 long size = inline?.LongLength ?? a.GetInt32(0x0E20) ?? 0;
@@ -92,7 +92,7 @@ public static class MsgFile
         // last resort.
         if (body.Length == 0)
         {
-            //DOC: RTF bodies (0x1009) are compressed RTF - decompress and take the text.
+            // RTF bodies (0x1009) are compressed RTF - decompress and take the text.
             byte[]? rtf = root.GetBinary(0x1009);
             if (rtf is { Length: > 0 })
             {
@@ -113,7 +113,7 @@ public static class MsgFile
         string fromAddr = root.GetString(0x5D02) ?? root.GetString(0x5D01) ?? "";
         if (fromAddr.Length == 0)
         {
-            //DOC: Fall back to the sender address columns, but only when they hold an SMTP address.
+            // Fall back to the sender address columns, but only when they hold an SMTP address.
             string raw = root.GetString(0x0065) ?? root.GetString(0x0C1F) ?? "";
             if (raw.Contains('@')) fromAddr = raw;
         }

@@ -35,18 +35,18 @@ public static class StoreDiscovery
                         using var acct = profile.OpenSubKey(sub);
                         if (acct is null) continue;
                         // 001f6700 is tried first, then 001f6610; the first non-empty value wins.
-                        foreach (var nameValue in new[] { "001f6700", "001f6610" })
+                        foreach (var valueName in new[] { "001f6700", "001f6610" })
                         {
                             // A value of two bytes or fewer holds at most one UTF-16 character, so
                             // it is never read as a path.
-                            if (acct.GetValue(nameValue) is byte[] b && b.Length > 2)
+                            if (acct.GetValue(valueName) is byte[] b && b.Length > 2)
                             {
                                 // The registry value is UTF-16 with a terminating NUL; stripping
                                 // the NULs and then whitespace leaves an empty string for blank
                                 // values, and those are ignored.
-                                var nm = Encoding.Unicode.GetString(b).TrimEnd('\0').Trim();
-                                if (nm.Length > 0 && !map.ContainsKey(sub))
-                                    map[sub] = nm;
+                                var path = Encoding.Unicode.GetString(b).TrimEnd('\0').Trim();
+                                if (path.Length > 0 && !map.ContainsKey(sub))
+                                    map[sub] = path;
                             }
                         }
                     }

@@ -27,11 +27,11 @@ public static class XstMessageMapper
 	public static long RowVersion(XstMessage msg)
 	{
 		var props = msg.Properties;
-		if (props.TryGetLoaded(ElementProperties.PropertyCanonicalName.PidTagLastModificationTime, out var seqMod))
+		if (props.TryGetLoaded(ElementProperties.PropertyCanonicalName.PidTagLastModificationTime, out var lastModified))
 		{
 			try
 			{
-				if (seqMod.Value is DateTime dt)
+				if (lastModified.Value is DateTime dt)
 					return SearchIndex.ToUtcTicks(AsUtc(dt));
 			}
 			catch { }
@@ -169,7 +169,7 @@ public static class XstMessageMapper
 
 		// A message that claims attachments whose table won't enumerate still
 		// counts as having attachments.
-		var hasAttachments2 = attachmentNames.Count > 0 || (hasAttachments && attachDecodeFailed);
+		var effectiveHasAttachments = attachmentNames.Count > 0 || (hasAttachments && attachDecodeFailed);
 
 		var kind = MessageKinds.FromMessageClass(messageClass);
 		// Threads: the conversation id when present; else subject (mail only).
@@ -215,7 +215,7 @@ public static class XstMessageMapper
 			Modified = entryMod,
 			FolderPath = folderPath,
 			Body = body,
-			HasAttachments = hasAttachments2,
+			HasAttachments = effectiveHasAttachments,
 			AttachmentNames = attachmentNames,
 			Size = size,
 			IsRead = isRead,
@@ -239,8 +239,7 @@ public static class XstMessageMapper
 		try
 		{
 			if (!a.IsFile) return;              // embedded messages carry no file bytes
-			var size = (long)a.Size;
-			if (!options.Accepts(name, size)) return;
+			if (!options.Accepts(name, a.Size)) return;
 			using var ms = new MemoryStream();
 			a.SaveToStream(ms);
 			var text = Text.AttachmentText.Extract(name, ms.ToArray(),
@@ -314,7 +313,7 @@ public static class XstMessageMapper
 
 	private static DateTime? Dt(XstPropertySet props, ElementProperties.PropertyCanonicalName tag)
 	{
-		try { return props[tag]?.Value as DateTime? ?? null; }
+		try { return props[tag]?.Value as DateTime?; }
 		catch (IOException) { throw; }
 		catch { return null; }
 	}

@@ -25,9 +25,8 @@ public static class XstPreviewReader
 		try
 		{
 			// Signed/encrypted payloads are not processed on load.
-			var @file = new XstFile(storePath) { ProcessSignedOrEncryptedOnLoad = false };
-			using var xs = @file;
-			var folder = Navigate(xs, folderPath);
+			using var file = new XstFile(storePath) { ProcessSignedOrEncryptedOnLoad = false };
+			var folder = Navigate(file, folderPath);
 			if (folder is null) return null;
 
 			// This is a linear scan of the folder. A NID missing from that exact folder yields
@@ -75,14 +74,14 @@ public static class XstPreviewReader
 					// + a note.
 					if (!AttachmentText.IsSupported(name))
 					{
-						atts.Add(new AttachmentPreview(name, (long)a.Size, "",
+						atts.Add(new AttachmentPreview(name, a.Size, "",
 							"preview not available for this file type"));
 						continue;
 					}
 					// 30 MB cap: attachments above it are listed but never loaded into memory.
-					if ((long)a.Size > 30L * 1024 * 1024)
+					if (a.Size > 30L * 1024 * 1024)
 					{
-						atts.Add(new AttachmentPreview(name, (long)a.Size, "",
+						atts.Add(new AttachmentPreview(name, a.Size, "",
 							"too large to preview"));
 						continue;
 					}
@@ -116,14 +115,14 @@ public static class XstPreviewReader
 	/// first segment is searched breadth-first down to depth 3; later segments
 	/// are looked up directly under the previous one.
 	/// </summary>
-	private static XstFolder? Navigate(XstFile @file, string folderPath)
+	private static XstFolder? Navigate(XstFile file, string folderPath)
 	{
 		var segments = folderPath.Split('\\', StringSplitOptions.RemoveEmptyEntries);
 		XstFolder? current = null;
 
 		// Segment 0: BFS with depth cap.
 		var q = new Queue<(XstFolder folder, int depth)>();
-		q.Enqueue((@file.RootFolder, 0));
+		q.Enqueue((file.RootFolder, 0));
 		while (q.Count > 0 && current is null)
 		{
 			var (folder, depth) = q.Dequeue();

@@ -48,7 +48,7 @@ internal static class BenchCommand
         stepTimer.Restart();
         // The enumerator is driven by hand so the time spent in MoveNext itself counts as
         // enumeration.
-        var e = ((XstReader.XstFolder)biggest).GetMessages().GetEnumerator();
+        var e = biggest.GetMessages().GetEnumerator();
         for (; n < count; n++)
         {
             stepTimer.Restart();

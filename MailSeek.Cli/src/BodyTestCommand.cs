@@ -66,7 +66,7 @@ internal static class BodyTestCommand
             // message print.
             try { _ = msg.Properties.Items; Console.WriteLine($"  props loaded: {msg.Properties.Items.Count()}"); }
             catch (Exception ex) { Console.WriteLine("  props load ERR: " + ex.GetType().Name + " " + ex.Message); }
-            var text = (string?)null;
+            string? text = null;
             try
             {
                 text = msg.Properties[XstReader.ElementProperties.PropertyCanonicalName.PidTagBody]?.Value as string;

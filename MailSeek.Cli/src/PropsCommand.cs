@@ -88,11 +88,11 @@ internal static class PropsCommand
                 Console.WriteLine($"  {name,-12} {shown}");
             }
             // recipients + attachment flags
-            int reci = 0;
+            int recipientCount = 0;
             // Recipients generated from message properties are left out of the count. If reading
             // them throws, the count stays 0 and the dump goes on.
-            try { reci = msg.Recipients.Items.Count(r => !r.IsGeneratedFromMessageProperties); } catch { }
-            Console.WriteLine($"  {"Recipients",-12} {reci}  HasAttach={msg.HasAttachments}  IsRead={msg.IsRead}");
+            try { recipientCount = msg.Recipients.Items.Count(r => !r.IsGeneratedFromMessageProperties); } catch { }
+            Console.WriteLine($"  {"Recipients",-12} {recipientCount}  HasAttach={msg.HasAttachments}  IsRead={msg.IsRead}");
             // The counter is checked after printing, so a count of 0 or less still prints one
             // message.
             if (++seen >= count) break;

@@ -119,11 +119,11 @@ public sealed partial class OutlookConnector : IDisposable
                     string fp = "?"; try { fp = s.FilePath; } catch (Exception ex) { fp = "ERR " + ex.Message; }
                     string type = "?"; try { type = s.ExchangeStoreType.ToString(); } catch (Exception ex) { type = "ERR " + ex.Message; }
                     string cached = "?"; try { cached = s.IsCachedExchange.ToString(); } catch { }
-                    string provider = "-";
-                    string rk = "-";
-                    try { provider = s.PropertyAccessor.GetProperty(PropTag + "0x6700001F") as string ?? "null"; } catch (Exception ex) { provider = "ERR " + ex.Message.Trim(); }
-                    try { rk = s.PropertyAccessor.GetProperty(PropTag + "0x0FF90102") is byte[] b ? Convert.ToHexString(b) : "?"; } catch (Exception ex) { rk = "ERR " + ex.Message.Trim(); }
-                    list.Add($"[{i}] {dname} | {type} | cached={cached} | FilePath='{fp}' | PR_PST_PATH='{provider}' | recordKey={rk}");
+                    string pstPath = "-";
+                    string recordKey = "-";
+                    try { pstPath = s.PropertyAccessor.GetProperty(PropTag + "0x6700001F") as string ?? "null"; } catch (Exception ex) { pstPath = "ERR " + ex.Message.Trim(); }
+                    try { recordKey = s.PropertyAccessor.GetProperty(PropTag + "0x0FF90102") is byte[] b ? Convert.ToHexString(b) : "?"; } catch (Exception ex) { recordKey = "ERR " + ex.Message.Trim(); }
+                    list.Add($"[{i}] {dname} | {type} | cached={cached} | FilePath='{fp}' | PR_PST_PATH='{pstPath}' | recordKey={recordKey}");
                 }
                 catch (Exception ex) { list.Add($"[{i}] ERR {ex.Message}"); }
                 finally { OutlookInterop.Release(s); }
@@ -221,9 +221,9 @@ public sealed partial class OutlookConnector : IDisposable
                         Log.Warn($"store '{SafeName(store)}' has no resolvable file path; live updates for it are disabled");
                         continue;
                     }
-                    bool exchange = false;
-                    try { exchange = store.ExchangeStoreType == Outlook.OlExchangeStoreType.olNotExchange; } catch { }
-                    var info = new OutlookStoreInfo(store.StoreID, store.DisplayName, path, exchange);
+                    bool pstProvider = false;
+                    try { pstProvider = store.ExchangeStoreType == Outlook.OlExchangeStoreType.olNotExchange; } catch { }
+                    var info = new OutlookStoreInfo(store.StoreID, store.DisplayName, path, pstProvider);
                     // Stores are keyed by StoreID, which is what live items report through their
                     // folder.
                     _stores[info.StoreId] = info;
@@ -1183,18 +1183,18 @@ public sealed partial class OutlookConnector : IDisposable
 
             // Document ids are expected as "<prefix>:x<hex>", where the hex after the 'x' is
             // PR_SEARCH_KEY. For "s1:x00AB…" (32 or more hex digits) the first lookup runs with
-            // "00AB…". An id with no colon, a colon at position 0, or no 'x' marker leaves ridHex
-            // empty and skips this lookup.
+            // "00AB…". An id with no colon, a colon at position 0, or no 'x' marker leaves
+            // searchKeyHex empty and skips this lookup.
             int splitPoint = hit.Id.IndexOf(':');
-            string ridHex = splitPoint > 0 ? hit.Id[(splitPoint + 1)..] : "";
+            string searchKeyHex = splitPoint > 0 ? hit.Id[(splitPoint + 1)..] : "";
             // document ids carry the PR_SEARCH_KEY hex after an 'x' marker
-            if (ridHex.StartsWith('x')) ridHex = ridHex[1..]; else ridHex = "";
-            if (ridHex.Length >= 32 && ridHex.All(Uri.IsHexDigit))
+            if (searchKeyHex.StartsWith('x')) searchKeyHex = searchKeyHex[1..]; else searchKeyHex = "";
+            if (searchKeyHex.Length >= 32 && searchKeyHex.All(Uri.IsHexDigit))
             {
                 try
                 {
-                    var hit2 = items.Find($"@SQL=\"{PrSearchKey}\" = '{ridHex}'");
-                    if (hit2 is not null) return hit2;
+                    var found = items.Find($"@SQL=\"{PrSearchKey}\" = '{searchKeyHex}'");
+                    if (found is not null) return found;
                 }
                 catch { }
             }
@@ -1203,8 +1203,8 @@ public sealed partial class OutlookConnector : IDisposable
                 try
                 {
                     // Message-id lookup, exact, single folder.
-                    var hit2 = items.Find($"@SQL=\"{PrInternetMessageId}\" = '{hit.InternetMessageId.Replace("'", "''")}'");
-                    if (hit2 is not null) return hit2;
+                    var found = items.Find($"@SQL=\"{PrInternetMessageId}\" = '{hit.InternetMessageId.Replace("'", "''")}'");
+                    if (found is not null) return found;
                 }
                 catch { }
             }
@@ -1213,10 +1213,9 @@ public sealed partial class OutlookConnector : IDisposable
                 try
                 {
                     // Subjects are quoted the same way for the Jet filter.
-                    var hit2 = items.Find("[Subject] = '" + hit.Subject.Replace("'", "''") + "'");
-                    while (hit2 is not null)
+                    var candidate = items.Find("[Subject] = '" + hit.Subject.Replace("'", "''") + "'");
+                    while (candidate is not null)
                     {
-                        object candidate = hit2;
                         DateTime? received = null;
                         try { received = (DateTime?)((dynamic)candidate).ReceivedTime; }
                         catch
@@ -1233,7 +1232,7 @@ public sealed partial class OutlookConnector : IDisposable
                         // Rejected candidates are released here because only the returned one
                         // passes to the caller.
                         OutlookInterop.Release(candidate);
-                        hit2 = items.FindNext();
+                        candidate = items.FindNext();
                     }
                 }
                 catch { }

@@ -97,7 +97,7 @@ public static class OutlookItemMapper
         var bcc = new List<Party>();
         var attachmentNames = new List<string>();
         var attachmentText = new StringBuilder();
-        var attachmentOptions_ = attachmentOptions ?? AttachmentIndexOptions.Off;
+        var effectiveAttachmentOptions = attachmentOptions ?? AttachmentIndexOptions.Off;
 
         switch (item)
         {
@@ -111,7 +111,7 @@ public static class OutlookItemMapper
                 // someone files under that person, matching the name chosen just above.
                 fromAddress = Smtp(pa, PrSentRepresentingSmtp) ?? Smtp(pa, PrSenderSmtp) ?? SmtpFromSender(m) ?? "";
                 MapRecipients(SafeGet(() => m.Recipients), to, cc, bcc);
-                MapAttachments(SafeGet(() => m.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => m.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 break;
 
             case Microsoft.Office.Interop.Outlook.MeetingItem mi:
@@ -119,7 +119,7 @@ public static class OutlookItemMapper
                 fromName = SafeStr(() => mi.SenderName);
                 fromAddress = Smtp(pa, PrSentRepresentingSmtp) ?? Smtp(pa, PrSenderSmtp) ?? SafeStr(() => mi.SenderEmailAddress);
                 MapRecipients(SafeGet(() => mi.Recipients), to, cc, bcc);
-                MapAttachments(SafeGet(() => mi.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => mi.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 break;
 
             case Microsoft.Office.Interop.Outlook.AppointmentItem ap:
@@ -127,7 +127,7 @@ public static class OutlookItemMapper
                 fromName = SafeStr(() => ap.Organizer);
                 fromAddress = Smtp(pa, PrSentRepresentingSmtp) ?? Smtp(pa, PrSenderSmtp) ?? "";
                 MapRecipients(SafeGet(() => ap.Recipients), to, cc, bcc);
-                MapAttachments(SafeGet(() => ap.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => ap.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 var location = SafeStr(() => ap.Location);
                 // The location is put in front of the body so that it is searchable as text.
                 if (location.Length > 0) body = "Location: " + location + "\n" + body;
@@ -159,14 +159,14 @@ public static class OutlookItemMapper
                 date = SafeDate(() => t.DueDate) is { } due && due.Year > 1900 ? due : modified;
                 fromName = SafeStr(() => t.Owner);
                 MapRecipients(SafeGet(() => t.Recipients), to, cc, bcc);
-                MapAttachments(SafeGet(() => t.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => t.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 break;
 
             case Microsoft.Office.Interop.Outlook.PostItem p:
                 date = SafeDate(() => p.ReceivedTime) ?? SafeDate(() => p.SentOn);
                 fromName = SafeStr(() => p.SenderName);
                 fromAddress = Smtp(pa, PrSenderSmtp) ?? SafeStr(() => p.SenderEmailAddress);
-                MapAttachments(SafeGet(() => p.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => p.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 break;
 
             case Microsoft.Office.Interop.Outlook.NoteItem:
@@ -175,7 +175,7 @@ public static class OutlookItemMapper
 
             case Microsoft.Office.Interop.Outlook.ReportItem rp:
                 date = SafeDate(() => rp.CreationTime);
-                MapAttachments(SafeGet(() => rp.Attachments), attachmentNames, attachmentOptions_, attachmentText);
+                MapAttachments(SafeGet(() => rp.Attachments), attachmentNames, effectiveAttachmentOptions, attachmentText);
                 break;
 
             default:
@@ -192,7 +192,7 @@ public static class OutlookItemMapper
                 try
                 {
                     var atts = (Microsoft.Office.Interop.Outlook.Attachments)((dynamic)item).Attachments;
-                    MapAttachments(atts, attachmentNames, attachmentOptions_, attachmentText);
+                    MapAttachments(atts, attachmentNames, effectiveAttachmentOptions, attachmentText);
                 }
                 catch { /* optional */ }
                 break;

@@ -49,7 +49,7 @@ public static class XstPreviewReader
 				html = raw switch
 				{
 					byte[] b when b.Length > 0 => HtmlToText.Decode(b, enc),
-					string s2                  => s2,
+					string s                   => s,
 					_                          => null,
 				};
 				if (string.IsNullOrWhiteSpace(html)) html = null;
